@@ -46,7 +46,7 @@ namespace GarsaZo.Core.Http
         /// an empty method means GET.
         /// </summary>
         public static ApiJsonResult SendJson(string method, string absoluteUrl, string jsonBody,
-            string bearerToken, int timeoutSeconds = JsonTimeoutSeconds)
+            string bearerToken, int timeoutSec = JsonTimeoutSeconds)
         {
             ApiJsonResult res = new ApiJsonResult { Ok = false, Status = 0, BodyText = "", Error = "" };
             string verb = string.IsNullOrEmpty(method) ? "GET" : method;
@@ -58,7 +58,7 @@ namespace GarsaZo.Core.Http
 
                 using (HttpClient http = new HttpClient())
                 {
-                    http.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
+                    http.Timeout = TimeSpan.FromSeconds(timeoutSec);
                     using (HttpRequestMessage msg = new HttpRequestMessage(new HttpMethod(verb), absoluteUrl))
                     {
                         if (!string.IsNullOrEmpty(bearerToken))

@@ -49,7 +49,7 @@ namespace GarsaZo.Core.Http
                 return r;
             }
 
-            var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports());
+            var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(false));
             try
             {
                 // The call blocks the calling thread until the upload finishes or the 60-second
@@ -131,7 +131,7 @@ namespace GarsaZo.Core.Http
                 r.Status = 401;
                 return r;
             }
-            var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports());
+            var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(false));
             // The JSON is built by hand, and every string goes through JsonStr so that quotes,
             // backslashes and line breaks stay valid.
             var body = new StringBuilder();
@@ -189,7 +189,7 @@ namespace GarsaZo.Core.Http
                 result.Error = "Accedi per vedere le tue segnalazioni.";
                 return result;
             }
-            var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports());
+            var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(false));
             var o = LauncherHttpClient.SendJson("GET", url, null, token, 25);
             if (!o.Ok)
             {

@@ -218,7 +218,7 @@ namespace GarsaZo.Core.Patching
                 case "unreal_pak":
                     string paktarget = req.Lingua.Motore != null ? req.Lingua.Motore.File : null;
                     string paksub = req.Lingua.Motore != null ? req.Lingua.Motore.Destinazione : null;
-                    UnrealPakResult pak = UnrealPakEngine.Install(req.Radice, extract,
+                    CopyRegistroResult pak = UnrealPakEngine.Install(req.Radice, extract,
                         statoDir, paktarget, paksub, step);
                     if (pak.File != null) files = new[] { pak.File };
                     break;
@@ -241,7 +241,7 @@ namespace GarsaZo.Core.Patching
                         source = Path.Combine(extract, req.Lingua.Motore.File);
                     // false applies the texts. Uninstall calls Apply with true and a null source
                     // to restore them.
-                    ReplaceAssetsResult aniimo = AniimoTestiEngine.Apply(req.Radice, source, false, step);
+                    AniimoApplyResult aniimo = AniimoTestiEngine.Apply(req.Radice, source, false, step);
                     if (aniimo.Modificati != null) mods = aniimo.Modificati;
                     break;
                 case "copia_payload":

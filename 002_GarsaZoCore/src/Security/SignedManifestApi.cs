@@ -50,7 +50,7 @@ namespace GarsaZo.Core.Security
             var path = Path.Combine(Path.GetTempPath(), "itapatch-sm-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
-                Http.DownloadToFile(url, path, null);
+                GarsaZo.Core.Http.RemoteFileDownloader.DownloadToFile(url, path, null);
                 var json = File.ReadAllText(path);
                 return Parse(json);
             }
