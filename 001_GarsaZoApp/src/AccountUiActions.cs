@@ -608,6 +608,8 @@ namespace GarsaZo.App
                         // from the config file.
                         CaricaProfiloAsync(win);
                         AdminUiActions.RefreshBadge(win);
+                        // Hidden games appear for an admin session.
+                        UiShell.ReloadCatalogVisibility(win);
                     }
                     else
                     {
@@ -647,6 +649,8 @@ namespace GarsaZo.App
             DisegnaRichieste(win, null);
             SetEsito(win, "Sei uscito.");
             AdminUiActions.RefreshBadge(win);
+            // Hidden games vanish with the admin session.
+            UiShell.ReloadCatalogVisibility(win);
         }
 
         // ---------- gestione account ----------

@@ -26,7 +26,7 @@ namespace GarsaZo.Core.Patching
             string radiceNorm = Path.GetFullPath(payload);
             // The trailing separator stops the prefix test below from matching a sibling folder
             // such as "payload2".
-            if (!radiceNorm.EndsWith("\\")) radiceNorm += "\\";
+            if (!radiceNorm.EndsWith(Path.DirectorySeparatorChar.ToString())) radiceNorm += Path.DirectorySeparatorChar;
 
             var origini = new List<string>();
             foreach (string f in Directory.GetFiles(payload, "*", SearchOption.AllDirectories))

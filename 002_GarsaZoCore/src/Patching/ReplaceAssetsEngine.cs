@@ -29,7 +29,7 @@ namespace GarsaZo.Core.Patching
             string srcFull = Path.GetFullPath(payload);
             // The trailing separator stops the prefix check from accepting a sibling folder such
             // as payload2.
-            if (!srcFull.EndsWith("\\")) srcFull += "\\";
+            if (!srcFull.EndsWith(Path.DirectorySeparatorChar.ToString())) srcFull += Path.DirectorySeparatorChar;
             foreach (string src in files)
             {
                 n++;
