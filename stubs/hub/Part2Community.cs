@@ -146,7 +146,7 @@ namespace GarsaZo.Hub
                 if (follow) set.Add(gameId);
                 else set.Remove(gameId);
             }
-            return HubResponse.Json(200, Obj("gameId", gameId, "following", follow));
+            return HubResponse.Json(200, Obj("ok", true));
         }
 
         /// <summary>Under Sync: the community profile of a user, built from what they did.</summary>

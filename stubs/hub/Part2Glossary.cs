@@ -1,5 +1,6 @@
 // Part of the small working replacement of the hub for tests and local runs: the community
 // glossary of each game, made of the proposed terms an admin approved.
+using System;
 using System.Collections.Generic;
 
 namespace GarsaZo.Hub
@@ -65,7 +66,7 @@ namespace GarsaZo.Hub
             {
                 List<object> list = new List<object>();
                 foreach (HubGlossaryTerm t in GlossaryTerms)
-                    if (status.Length == 0 || string.Equals(t.Status, status, System.StringComparison.OrdinalIgnoreCase))
+                    if (status.Length == 0 || string.Equals(t.Status, status, StringComparison.OrdinalIgnoreCase))
                         list.Add(Obj("id", t.Id, "gameId", t.GameId, "sourceTerm", t.SourceTerm, "italianTerm", t.ItalianTerm,
                             "notes", t.Notes, "status", t.Status, "nickname", NicknameOf(t.UserId)));
                 return HubResponse.Json(200, Obj("proposals", list));

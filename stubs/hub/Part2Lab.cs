@@ -122,7 +122,6 @@ namespace GarsaZo.Hub
                     foreach (HubLabProposal old in LabProposals)
                         if (old.StringId == p.StringId && old.Status == "accepted") old.Status = "superseded";
                     p.Status = "accepted";
-                    p.Highlighted = false;
                     p.Accepted = DateTime.UtcNow;
                     RecordActivity(p.UserId, "TRANSLATION_ACCEPTED", gameId, "Traduzione accettata nel Laboratorio",
                         AcceptedTranslationPoints);
@@ -209,14 +208,11 @@ namespace GarsaZo.Hub
             string gameId = r.Param("gameId").Trim();
             lock (Sync)
             {
+                List<HubLabProposal> accepted = AcceptedOn(gameId);
                 DateTime latest = DateTime.MinValue;
-                int count = 0;
-                foreach (HubLabProposal p in AcceptedOn(gameId))
-                {
-                    count++;
+                foreach (HubLabProposal p in accepted)
                     if (p.Accepted > latest) latest = p.Accepted;
-                }
-                return HubResponse.Json(200, Obj("overlay", Obj("version", count == 0 ? "" : Iso(latest), "count", count)));
+                return HubResponse.Json(200, Obj("overlay", Obj("version", accepted.Count == 0 ? "" : Iso(latest))));
             }
         }
 

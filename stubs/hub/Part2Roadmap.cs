@@ -1,5 +1,6 @@
 // Part of the small working replacement of the hub for tests and local runs: the public roadmap,
 // built from the translation requests with the stage an admin gave each one.
+using System;
 using System.Collections.Generic;
 
 namespace GarsaZo.Hub
@@ -51,7 +52,7 @@ namespace GarsaZo.Hub
             int id = IdParam(r, "requestId");
             string stage = null;
             foreach (string[] s in RoadmapStages)
-                if (string.Equals(s[0], r.JsonString("stage").Trim(), System.StringComparison.OrdinalIgnoreCase)) stage = s[0];
+                if (string.Equals(s[0], r.JsonString("stage").Trim(), StringComparison.OrdinalIgnoreCase)) stage = s[0];
             if (stage == null) throw new HubError(400, "Fase della roadmap non valida.");
             lock (Sync)
             {
