@@ -47,8 +47,8 @@ namespace GarsaZo.App
                 bool haUrl = lingua != null && !string.IsNullOrEmpty(lingua.Url);
                 btnOn.Content = installato ? "REINSTALLA TRADUZIONE" : "INSTALLA TRADUZIONE";
                 btnOn.IsEnabled = !string.IsNullOrEmpty(root) && haUrl;
-                if (!haUrl && !string.IsNullOrEmpty(root))
-                    btnOn.ToolTip = "Nel catalogo locale manca l'URL del pacchetto per questo titolo.";
+                btnOn.ToolTip = !haUrl && !string.IsNullOrEmpty(root)
+                    ? "Nel catalogo locale manca l'URL del pacchetto per questo titolo." : null;
             }
         }
 

@@ -23,6 +23,10 @@ namespace GarsaZo.Tests.Core
             info.Signature = ManifestIntegrity.SignEd25519Hex(info.CanonicalPayload(), priv);
             string detail;
             Assert.True(SignedReleaseVerifier.TryVerify(info, out detail), detail);
+            // The Lab verifies the same release with a trimmed, lowercased id and hash.
+            info.GameId = " Aniimo";
+            info.Sha256 = info.Sha256.ToUpperInvariant();
+            Assert.True(SignedReleaseVerifier.TryVerify(info, out detail), detail);
 
             info.SizeBytes = 1235;
             Assert.False(SignedReleaseVerifier.TryVerify(info, out detail));

@@ -6,8 +6,9 @@ namespace GarsaZo.Core.Security
     /// <summary>
     /// The exact text a release signature covers: seven "name=value" lines, each ending in '\n',
     /// in this order: type, gameId, version, sizeBytes, sha256, downloadUrl, createdAt. Null is
-    /// written as "", values are taken as given, the size in invariant culture. The bytes are the
-    /// UTF-8 of that text, without BOM.
+    /// written as "", every value is trimmed, gameId and sha256 are also lowercased (as the v2 API
+    /// and PackageIntegrity.CanonicalBytes treat them), the size is in invariant culture. The
+    /// bytes are the UTF-8 of that text, without BOM.
     /// </summary>
     public static class CanonicalManifest
     {
@@ -15,13 +16,13 @@ namespace GarsaZo.Core.Security
             string sha256, string downloadUrl, string createdAt)
         {
             var sb = new StringBuilder();
-            sb.Append("type=").Append(type ?? "").Append('\n');
-            sb.Append("gameId=").Append(gameId ?? "").Append('\n');
-            sb.Append("version=").Append(version ?? "").Append('\n');
+            sb.Append("type=").Append((type ?? "").Trim()).Append('\n');
+            sb.Append("gameId=").Append((gameId ?? "").Trim().ToLowerInvariant()).Append('\n');
+            sb.Append("version=").Append((version ?? "").Trim()).Append('\n');
             sb.Append("sizeBytes=").Append(sizeBytes.ToString(CultureInfo.InvariantCulture)).Append('\n');
-            sb.Append("sha256=").Append(sha256 ?? "").Append('\n');
-            sb.Append("downloadUrl=").Append(downloadUrl ?? "").Append('\n');
-            sb.Append("createdAt=").Append(createdAt ?? "").Append('\n');
+            sb.Append("sha256=").Append((sha256 ?? "").Trim().ToLowerInvariant()).Append('\n');
+            sb.Append("downloadUrl=").Append((downloadUrl ?? "").Trim()).Append('\n');
+            sb.Append("createdAt=").Append((createdAt ?? "").Trim()).Append('\n');
             return sb.ToString();
         }
 
