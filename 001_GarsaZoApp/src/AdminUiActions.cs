@@ -769,6 +769,7 @@ namespace GarsaZo.App
         {
             if (v == null) return false;
             string g = NormGioco(v.GameId);
+            if (g.Length == 0) g = "_";
             // Both sides are lowercased ids here, since the caller passes the filter through
             // NormGioco.
             if (!string.IsNullOrEmpty(gioco) && g != gioco) return false;

@@ -708,7 +708,7 @@ namespace GarsaZo.App
             // Must stay after SyncInviteUi, since the comparison above needs the previous value.
             _lastRemoteLauncher = remoteLauncher;
             DrawHomeGames(win);
-            DrawCatalogCards(win, null);
+            DrawCatalogCards(win, Find<TextBox>(win, "CercaGiochi")?.Text);
             AccountUiActions.Sync(win);
             RichiesteUiActions.RefreshHome(win);
             AdminUiActions.RefreshBadge(win);
