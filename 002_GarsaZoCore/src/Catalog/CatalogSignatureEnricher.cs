@@ -61,7 +61,8 @@ namespace GarsaZo.Core.Catalog
         }
 
         /// <summary>
-        /// Compares as CanonicalManifest writes the fields: values as given, null the same as "".
+        /// Values compared exactly, null the same as "": at least as strict as CanonicalManifest,
+        /// which trims them and lowercases the hash, so a copied signature still verifies.
         /// </summary>
         private static bool SameRelease(string version, long size, string sha256, string url, string createdAt,
             string version2, long size2, string sha2562, string url2, string createdAt2)
