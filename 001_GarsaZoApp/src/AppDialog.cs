@@ -11,10 +11,6 @@ namespace GarsaZo.App
     {
         public static MessageBoxResult Show(Window owner, string text, string caption, MessageBoxButton buttons, MessageBoxImage image)
         {
-            if (owner == null)
-            {
-                return Show(text, caption, buttons, image);
-            }
             return MessageBox.Show(owner, text ?? "", caption, buttons, image);
         }
 

@@ -708,7 +708,8 @@ namespace GarsaZo.App
             // Must stay after SyncInviteUi, since the comparison above needs the previous value.
             _lastRemoteLauncher = remoteLauncher;
             DrawHomeGames(win);
-            DrawCatalogCards(win, Find<TextBox>(win, "CercaGiochi")?.Text);
+            TextBox cerca = Find<TextBox>(win, "CercaGiochi");
+            DrawCatalogCards(win, cerca != null ? cerca.Text : null);
             AccountUiActions.Sync(win);
             RichiesteUiActions.RefreshHome(win);
             AdminUiActions.RefreshBadge(win);

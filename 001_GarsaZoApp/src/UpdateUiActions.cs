@@ -29,10 +29,6 @@ namespace GarsaZo.App
         private static Func<CatalogDocument> _getDoc;
         private static Action _reloadCatalog;
         private static string _hub;
-        /// <summary>
-        /// The remote version the popup last asked about, so each version asks once.
-        /// </summary>
-        private static string _chiesto;
         private static bool _inCorso;
 
         /// <summary>
@@ -58,8 +54,7 @@ namespace GarsaZo.App
                 box.Visibility = outdated ? Visibility.Visible : Visibility.Collapsed;
             if (outdated && !_inCorso && win.FindName("AggiornaInvitoTesto") is TextBlock testo)
                 testo.Text = "È disponibile il launcher " + remote + " (hai la " + local + ").";
-            if (!suggestPopup || _inCorso || string.Equals(_chiesto, remote, StringComparison.OrdinalIgnoreCase)) return;
-            _chiesto = remote;
+            if (!suggestPopup || _inCorso) return;
             win.Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (AppDialog.Show(win, "È disponibile il launcher " + remote + " (hai la " + local + ").\n\nVuoi aggiornarlo adesso?",

@@ -11,7 +11,7 @@ namespace GarsaZo.App
 {
     /// <summary>
     /// The admin users section (SezUtenti): the registered users with their counters, and deleting
-    /// one. Only an admin session sends a request; the hub is the real enforcer.
+    /// one. Only an admin reaches this section; the hub is the real enforcer.
     /// </summary>
     internal static class UtentiUiActions
     {
@@ -32,17 +32,9 @@ namespace GarsaZo.App
         private static void CaricaAsync(Window win)
         {
             TextBlock esito = win.FindName("UtentiStato") as TextBlock;
-            AccountSession s = ConfigSessionStore.ReadSession(LauncherPaths.ConfigFile);
-            // A guest or a non-admin gets a message and no request.
-            if (string.IsNullOrWhiteSpace(s.Token) || !s.Admin)
-            {
-                if (win.FindName("ListaUtenti") is StackPanel p) p.Children.Clear();
-                if (esito != null) esito.Text = "Accedi come amministratore per vedere gli utenti.";
-                return;
-            }
             if (esito != null) esito.Text = "Caricamento...";
             string hub = AccountUiActions.GetHub();
-            string token = s.Token;
+            string token = ConfigSessionStore.ReadSession(LauncherPaths.ConfigFile).Token;
             Task.Run(() =>
             {
                 AdminUsersResult r = AdminUsersClient.List(hub, token);

@@ -15,11 +15,11 @@ namespace GarsaZo.Hub
     /// <summary>Settings from the command line (see Program).</summary>
     public sealed class HubSettings
     {
-        public string Url = "http://127.0.0.1:5087/";
-        public string DataDir = "";
-        public List<string> AdminEmails = new List<string>();
-        public byte[] SignSeed;
-        public string KeyId = "";
+        public string Url { get; set; } = "http://127.0.0.1:5087/";
+        public string DataDir { get; set; } = "";
+        public List<string> AdminEmails { get; set; } = new List<string>();
+        public byte[] SignSeed { get; set; }
+        public string KeyId { get; set; } = "";
     }
 
     /// <summary>Thrown by handlers and helpers; the loop turns it into {"error":"..."}.</summary>
@@ -35,35 +35,35 @@ namespace GarsaZo.Hub
 
     public sealed class HubUser
     {
-        public int Id;
-        public string Email = "";
-        public string Nickname = "";
-        public string PasswordHash = "";
-        public bool IsAdmin;
-        public byte[] Avatar;
-        public string AvatarContentType = "";
-        public DateTime Created = DateTime.UtcNow;
+        public int Id { get; set; }
+        public string Email { get; set; } = "";
+        public string Nickname { get; set; } = "";
+        public string Password { get; set; } = "";
+        public bool IsAdmin { get; set; }
+        public byte[] Avatar { get; set; }
+        public string AvatarContentType { get; set; } = "";
+        public DateTime Created { get; set; } = DateTime.UtcNow;
     }
 
     /// <summary>One thing a user did, read by the leaderboard and the community pages.</summary>
     public sealed class HubActivity
     {
-        public int Id;
-        public int UserId;
-        public string Kind = "";
-        public string GameId = "";
-        public string Text = "";
-        public int Points;
-        public DateTime At = DateTime.UtcNow;
+        public int Id { get; set; }
+        public int UserId { get; set; }
+        public string Kind { get; set; } = "";
+        public string GameId { get; set; } = "";
+        public string Text { get; set; } = "";
+        public int Points { get; set; }
+        public DateTime At { get; set; } = DateTime.UtcNow;
     }
 
     /// <summary>One part of a multipart/form-data body.</summary>
     public sealed class HubPart
     {
-        public string Name = "";
-        public string FileName = "";
-        public string ContentType = "";
-        public byte[] Data = new byte[0];
+        public string Name { get; set; } = "";
+        public string FileName { get; set; } = "";
+        public string ContentType { get; set; } = "";
+        public byte[] Data { get; set; } = new byte[0];
     }
 
     public sealed class HubRequest
@@ -73,16 +73,13 @@ namespace GarsaZo.Hub
         private Dictionary<string, object> _json;
         private List<HubPart> _parts;
 
-        public HubRequest(HttpListenerRequest raw, string path, Dictionary<string, string> pathParams, byte[] body)
+        public HubRequest(HttpListenerRequest raw, Dictionary<string, string> pathParams, byte[] body)
         {
             _raw = raw;
-            Path = path;
             _params = pathParams;
             Body = body ?? new byte[0];
         }
 
-        public string Method { get { return _raw.HttpMethod.ToUpperInvariant(); } }
-        public string Path { get; private set; }
         public byte[] Body { get; private set; }
 
         public string Param(string name)
@@ -192,9 +189,9 @@ namespace GarsaZo.Hub
 
     public sealed class HubResponse
     {
-        public int Status;
-        public byte[] Data = new byte[0];
-        public string ContentType = "";
+        public int Status { get; set; }
+        public byte[] Data { get; set; } = new byte[0];
+        public string ContentType { get; set; } = "";
 
         public static HubResponse Json(int status, object value)
         {
@@ -217,20 +214,15 @@ namespace GarsaZo.Hub
         {
             return new HubResponse { Status = status, Data = data ?? new byte[0], ContentType = contentType ?? "application/octet-stream" };
         }
-
-        public static HubResponse Empty(int status)
-        {
-            return new HubResponse { Status = status };
-        }
     }
 
     public sealed partial class HubServer : IDisposable
     {
         private sealed class Route
         {
-            public string Method;
-            public string[] Segments;
-            public Func<HubRequest, HubResponse> Handler;
+            public string Method { get; set; }
+            public string[] Segments { get; set; }
+            public Func<HubRequest, HubResponse> Handler { get; set; }
         }
 
         private readonly HubSettings _settings;
@@ -239,10 +231,10 @@ namespace GarsaZo.Hub
         private Thread _loop;
 
         /// <summary>The one lock for all the state below and the state of the part-2 files.</summary>
-        private readonly object Sync = new object();
-        private readonly Dictionary<int, HubUser> Users = new Dictionary<int, HubUser>();
-        private readonly Dictionary<string, int> Tokens = new Dictionary<string, int>(StringComparer.Ordinal);
-        private readonly List<HubActivity> Activity = new List<HubActivity>();
+        private readonly object _sync = new object();
+        private readonly Dictionary<int, HubUser> _users = new Dictionary<int, HubUser>();
+        private readonly Dictionary<string, int> _tokens = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly List<HubActivity> _activity = new List<HubActivity>();
         private int _nextUserId = 1;
         private int _nextActivityId = 1;
 
@@ -338,7 +330,7 @@ namespace GarsaZo.Hub
                     raw.InputStream.CopyTo(ms);
                     body = ms.ToArray();
                 }
-                return r.Handler(new HubRequest(raw, path, pars, body));
+                return r.Handler(new HubRequest(raw, pars, body));
             }
             return pathKnown ? HubResponse.Error(405, "Metodo non consentito.") : HubResponse.Error(404, "Risorsa non trovata.");
         }
@@ -368,11 +360,11 @@ namespace GarsaZo.Hub
         {
             string token = r.Token;
             if (token.Length == 0) return null;
-            lock (Sync)
+            lock (_sync)
             {
                 int id;
                 HubUser u;
-                if (Tokens.TryGetValue(token, out id) && Users.TryGetValue(id, out u)) return u;
+                if (_tokens.TryGetValue(token, out id) && _users.TryGetValue(id, out u)) return u;
                 return null;
             }
         }
@@ -398,9 +390,9 @@ namespace GarsaZo.Hub
         /// </summary>
         public void RecordActivity(int userId, string kind, string gameId, string text, int points = 0)
         {
-            lock (Sync)
+            lock (_sync)
             {
-                Activity.Add(new HubActivity
+                _activity.Add(new HubActivity
                 {
                     Id = _nextActivityId++,
                     UserId = userId,

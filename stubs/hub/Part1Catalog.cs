@@ -19,9 +19,7 @@ namespace GarsaZo.Hub
         private const string LauncherManifestId = "launcher";
 
         /// <summary>Visibility set by an admin, by lower-case game id; other games keep the catalog's flag.</summary>
-        private readonly Dictionary<string, bool> GamePublic = new Dictionary<string, bool>();
-        /// <summary>SHA-256 of package files by path, valid while size and write time stay the same.</summary>
-        private readonly Dictionary<string, KeyValuePair<string, string>> _hashCache = new Dictionary<string, KeyValuePair<string, string>>();
+        private readonly Dictionary<string, bool> _gamePublic = new Dictionary<string, bool>();
         private byte[] _signKey;
 
         private string BaseUrl { get { return _settings.Url.TrimEnd('/'); } }
@@ -78,7 +76,7 @@ namespace GarsaZo.Hub
             foreach (Dictionary<string, object> game in Games(LoadCatalog()))
             {
                 if (!string.Equals(EntryStr(game, "id"), id, StringComparison.OrdinalIgnoreCase)) continue;
-                lock (Sync) GamePublic[id.ToLowerInvariant()] = (bool)value;
+                lock (_sync) _gamePublic[id.ToLowerInvariant()] = (bool)value;
                 return HubResponse.Json(200, Obj("id", EntryStr(game, "id"), "pubblico", (bool)value));
             }
             throw new HubError(404, "Gioco non trovato nel catalogo.");
@@ -111,9 +109,9 @@ namespace GarsaZo.Hub
             {
                 string id = EntryStr(game, "id");
                 bool pub;
-                lock (Sync)
+                lock (_sync)
                 {
-                    if (!GamePublic.TryGetValue(id.ToLowerInvariant(), out pub)) pub = CatalogFlag(game);
+                    if (!_gamePublic.TryGetValue(id.ToLowerInvariant(), out pub)) pub = CatalogFlag(game);
                 }
                 game["pubblico"] = pub;
                 if (game.TryGetValue("lingue", out o) && o is IEnumerable)
@@ -144,7 +142,7 @@ namespace GarsaZo.Hub
                 FileInfo info = new FileInfo(file);
                 url = BaseUrl + "/files/" + Uri.EscapeDataString(info.Name);
                 entry["url"] = url;
-                entry["sha256"] = Sha256Of(info);
+                entry["sha256"] = FileFingerprint.ComputeSha256Hex(file);
                 entry["sizeBytes"] = info.Length;
                 if (EntryStr(entry, "createdAt").Length == 0) entry["createdAt"] = Iso(info.LastWriteTimeUtc);
             }
@@ -178,7 +176,7 @@ namespace GarsaZo.Hub
 
         private byte[] SignKey()
         {
-            lock (Sync)
+            lock (_sync)
             {
                 if (_signKey == null)
                 {
@@ -197,22 +195,6 @@ namespace GarsaZo.Hub
                 return null;
             string path = Path.Combine(_settings.DataDir, name);
             return File.Exists(path) ? path : null;
-        }
-
-        private string Sha256Of(FileInfo info)
-        {
-            string stamp = info.Length.ToString(CultureInfo.InvariantCulture) + "|" + info.LastWriteTimeUtc.Ticks.ToString(CultureInfo.InvariantCulture);
-            KeyValuePair<string, string> cached;
-            lock (Sync)
-            {
-                if (_hashCache.TryGetValue(info.FullName, out cached) && cached.Key == stamp) return cached.Value;
-            }
-            string hex;
-            using (SHA256 sha = SHA256.Create())
-            using (FileStream fs = info.OpenRead())
-                hex = HexCodec.BytesToHex(sha.ComputeHash(fs));
-            lock (Sync) _hashCache[info.FullName] = new KeyValuePair<string, string>(stamp, hex);
-            return hex;
         }
 
         private static IEnumerable<Dictionary<string, object>> Games(Dictionary<string, object> root)

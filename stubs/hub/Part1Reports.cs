@@ -7,37 +7,35 @@ namespace GarsaZo.Hub
 {
     public sealed class HubReport
     {
-        public int Id;
-        public int UserId;
-        public string Nickname = "";
-        public string GameId = "";
-        public string GameName = "";
-        public string Type = "error";
-        public string Status = "open";
-        public string Note = "";
-        public string Versione = "";
-        public string Lingua = "";
-        public string Stato = "";
-        public byte[] Screenshot;
-        public string ScreenshotType = "";
-        public DateTime Created = DateTime.UtcNow;
+        public int Id { get; set; }
+        public int UserId { get; set; }
+        public string Nickname { get; set; } = "";
+        public string GameId { get; set; } = "";
+        public string GameName { get; set; } = "";
+        public string Type { get; set; } = "error";
+        public string Status { get; set; } = "open";
+        public string Note { get; set; } = "";
+        public string Versione { get; set; } = "";
+        public byte[] Screenshot { get; set; }
+        public string ScreenshotType { get; set; } = "";
+        public DateTime Created { get; set; } = DateTime.UtcNow;
         /// <summary>New for the admins: set on creation and on each message of the author.</summary>
-        public bool UnreadByAdmin = true;
+        public bool UnreadByAdmin { get; set; } = true;
         /// <summary>New for the author: set on each admin message.</summary>
-        public bool UnreadByOwner;
+        public bool UnreadByOwner { get; set; }
         /// <summary>The author already got the points for a fixed report.</summary>
-        public bool Credited;
-        public List<HubReportMessage> Messages = new List<HubReportMessage>();
+        public bool Credited { get; set; }
+        public List<HubReportMessage> Messages { get; set; } = new List<HubReportMessage>();
     }
 
     public sealed class HubReportMessage
     {
-        public int Id;
-        public int UserId;
-        public string Nickname = "";
-        public bool IsAdmin;
-        public string Body = "";
-        public DateTime Created = DateTime.UtcNow;
+        public int Id { get; set; }
+        public int UserId { get; set; }
+        public string Nickname { get; set; } = "";
+        public bool IsAdmin { get; set; }
+        public string Body { get; set; } = "";
+        public DateTime Created { get; set; } = DateTime.UtcNow;
     }
 
     public sealed partial class HubServer
@@ -46,7 +44,7 @@ namespace GarsaZo.Hub
         private const int FixedReportPoints = 10;
         private static readonly string[] ReportStatuses = { "open", "in_progress", "done", "ignored" };
 
-        private readonly List<HubReport> Reports = new List<HubReport>();
+        private readonly List<HubReport> _reports = new List<HubReport>();
         private int _nextReportId = 1;
         private int _nextMessageId = 1;
 
@@ -72,10 +70,10 @@ namespace GarsaZo.Hub
             }
 
             HubReport rep;
-            lock (Sync)
+            lock (_sync)
             {
                 if (type == "broken")
-                    foreach (HubReport old in Reports)
+                    foreach (HubReport old in _reports)
                         if (old.UserId == me.Id && old.Type == "broken" && old.Versione == versione
                             && string.Equals(old.GameId, gameId, StringComparison.OrdinalIgnoreCase))
                             throw new HubError(409, "Hai già segnalato che questa versione della traduzione non funziona.");
@@ -89,12 +87,10 @@ namespace GarsaZo.Hub
                     Type = type,
                     Note = note,
                     Versione = versione,
-                    Lingua = field("lingua").Trim(),
-                    Stato = field("stato").Trim(),
                     Screenshot = imageType.Length > 0 ? image.Data : null,
                     ScreenshotType = imageType
                 };
-                Reports.Add(rep);
+                _reports.Add(rep);
             }
             RecordActivity(me.Id, "REPORT_SENT", gameId, "Segnalazione inviata", ReportPoints);
             return HubResponse.Json(201, Obj("id", rep.Id));
@@ -103,11 +99,11 @@ namespace GarsaZo.Hub
         private HubResponse ListMyReports(HubRequest r)
         {
             HubUser me = RequireUser(r);
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                for (int i = Reports.Count - 1; i >= 0; i--)
-                    if (Reports[i].UserId == me.Id) list.Add(ReportJson(Reports[i], false));
+                for (int i = _reports.Count - 1; i >= 0; i--)
+                    if (_reports[i].UserId == me.Id) list.Add(ReportJson(_reports[i], false));
                 return HubResponse.Json(200, Obj("reports", list));
             }
         }
@@ -115,10 +111,10 @@ namespace GarsaZo.Hub
         private HubResponse AdminListReports(HubRequest r)
         {
             RequireAdmin(r);
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                for (int i = Reports.Count - 1; i >= 0; i--) list.Add(ReportJson(Reports[i], true));
+                for (int i = _reports.Count - 1; i >= 0; i--) list.Add(ReportJson(_reports[i], true));
                 return HubResponse.Json(200, Obj("non_lette", UnreadForAdmins(), "reports", list));
             }
         }
@@ -127,12 +123,12 @@ namespace GarsaZo.Hub
         private HubResponse UnreadReports(HubRequest r)
         {
             HubUser me = RequireUser(r);
-            lock (Sync)
+            lock (_sync)
             {
                 int n = 0;
                 if (me.IsAdmin) n = UnreadForAdmins();
                 else
-                    foreach (HubReport rep in Reports)
+                    foreach (HubReport rep in _reports)
                         if (rep.UserId == me.Id && rep.UnreadByOwner) n++;
                 return HubResponse.Json(200, Obj("count", n));
             }
@@ -142,7 +138,7 @@ namespace GarsaZo.Hub
         private HubResponse ReportDetail(HubRequest r, bool adminRoute)
         {
             HubUser me = adminRoute ? RequireAdmin(r) : RequireUser(r);
-            lock (Sync)
+            lock (_sync)
             {
                 HubReport rep = FindReport(r, me, adminRoute);
                 if (adminRoute) rep.UnreadByAdmin = false;
@@ -154,7 +150,7 @@ namespace GarsaZo.Hub
         private HubResponse ReportScreenshot(HubRequest r, bool adminRoute)
         {
             HubUser me = adminRoute ? RequireAdmin(r) : RequireUser(r);
-            lock (Sync)
+            lock (_sync)
             {
                 HubReport rep = FindReport(r, me, adminRoute);
                 if (rep.Screenshot == null) throw new HubError(404, "Questa segnalazione non ha una schermata.");
@@ -167,7 +163,7 @@ namespace GarsaZo.Hub
             HubUser me = adminRoute ? RequireAdmin(r) : RequireUser(r);
             string body = r.JsonString("body").Trim();
             if (body.Length < 2) throw new HubError(400, "Scrivi almeno un paio di caratteri.");
-            lock (Sync)
+            lock (_sync)
             {
                 HubReport rep = FindReport(r, me, adminRoute);
                 rep.Messages.Add(new HubReportMessage
@@ -191,7 +187,7 @@ namespace GarsaZo.Hub
             int messageId = IdParam(r, "messageId");
             string body = r.JsonString("body").Trim();
             if (body.Length < 2) throw new HubError(400, "Scrivi almeno un paio di caratteri.");
-            lock (Sync)
+            lock (_sync)
             {
                 HubReport rep = FindReport(r, me, true);
                 HubReportMessage msg = rep.Messages.Find(m => m.Id == messageId);
@@ -210,35 +206,35 @@ namespace GarsaZo.Hub
             if (Array.IndexOf(ReportStatuses, status) < 0) throw new HubError(400, "Stato non valido.");
             HubReport rep;
             bool credit = false;
-            lock (Sync)
+            lock (_sync)
             {
                 rep = FindReport(r, me, true);
                 rep.Status = status;
-                if (status == "done" && !rep.Credited && Users.ContainsKey(rep.UserId))
+                if (status == "done" && !rep.Credited && _users.ContainsKey(rep.UserId))
                 {
                     rep.Credited = true;
                     credit = true;
                 }
             }
             if (credit) RecordActivity(rep.UserId, "REPORT_FIXED", rep.GameId, "Segnalazione sistemata", FixedReportPoints);
-            lock (Sync) return HubResponse.Json(200, Obj("report", ReportJson(rep, true)));
+            lock (_sync) return HubResponse.Json(200, Obj("report", ReportJson(rep, true)));
         }
 
         private HubResponse DeleteReport(HubRequest r)
         {
             HubUser me = RequireAdmin(r);
-            lock (Sync)
+            lock (_sync)
             {
-                Reports.Remove(FindReport(r, me, true));
+                _reports.Remove(FindReport(r, me, true));
                 return HubResponse.Json(200, Obj("ok", true));
             }
         }
 
-        /// <summary>Under Sync. Outside the admin routes only the author (or an admin) may see a report.</summary>
+        /// <summary>Under _sync. Outside the admin routes only the author (or an admin) may see a report.</summary>
         private HubReport FindReport(HubRequest r, HubUser me, bool adminRoute)
         {
             int id = IdParam(r, "id");
-            HubReport rep = Reports.Find(x => x.Id == id);
+            HubReport rep = _reports.Find(x => x.Id == id);
             if (rep == null) throw new HubError(404, "Segnalazione non trovata.");
             if (!adminRoute && rep.UserId != me.Id && !me.IsAdmin)
                 throw new HubError(403, "Questa segnalazione non è tua.");
@@ -248,7 +244,7 @@ namespace GarsaZo.Hub
         private int UnreadForAdmins()
         {
             int n = 0;
-            foreach (HubReport rep in Reports)
+            foreach (HubReport rep in _reports)
                 if (rep.UnreadByAdmin) n++;
             return n;
         }
@@ -257,8 +253,8 @@ namespace GarsaZo.Hub
         {
             return Obj("id", rep.Id, "gameId", rep.GameId, "gameName", rep.GameName, "type", rep.Type,
                 "status", rep.Status, "note", rep.Note, "nickname", rep.Nickname, "createdAt", Iso(rep.Created),
-                "patchVersion", rep.Versione, "lingua", rep.Lingua, "stato", rep.Stato,
-                "unread", forAdmin ? rep.UnreadByAdmin : rep.UnreadByOwner, "hasScreenshot", rep.Screenshot != null);
+                "patchVersion", rep.Versione, "unread", forAdmin ? rep.UnreadByAdmin : rep.UnreadByOwner,
+                "hasScreenshot", rep.Screenshot != null);
         }
 
         private static Dictionary<string, object> DetailJson(HubReport rep, bool forAdmin)

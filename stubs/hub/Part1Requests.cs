@@ -9,30 +9,30 @@ namespace GarsaZo.Hub
 {
     public sealed class HubTranslationRequest
     {
-        public int Id;
-        public int UserId;
-        public string Nickname = "";
-        public string Title = "";
-        public string Platform = "PC";
-        public string Notes = "";
-        public DateTime Created = DateTime.UtcNow;
-        public HashSet<int> Voters = new HashSet<int>();
+        public int Id { get; set; }
+        public int UserId { get; set; }
+        public string Nickname { get; set; } = "";
+        public string Title { get; set; } = "";
+        public string Platform { get; set; } = "PC";
+        public string Notes { get; set; } = "";
+        public DateTime Created { get; set; } = DateTime.UtcNow;
+        public HashSet<int> Voters { get; set; } = new HashSet<int>();
     }
 
     public sealed partial class HubServer
     {
         private const int RequestPoints = 3;
 
-        private readonly List<HubTranslationRequest> Requests = new List<HubTranslationRequest>();
+        private readonly List<HubTranslationRequest> _requests = new List<HubTranslationRequest>();
         private int _nextRequestId = 1;
 
         /// <summary>Most voted first, then the newest; mine/voted are relative to the caller, if any.</summary>
         private HubResponse ListRequests(HubRequest r)
         {
             HubUser me = OptionalUser(r);
-            lock (Sync)
+            lock (_sync)
             {
-                List<HubTranslationRequest> sorted = new List<HubTranslationRequest>(Requests);
+                List<HubTranslationRequest> sorted = new List<HubTranslationRequest>(_requests);
                 sorted.Sort((a, b) => a.Voters.Count != b.Voters.Count
                     ? b.Voters.Count.CompareTo(a.Voters.Count)
                     : b.Id.CompareTo(a.Id));
@@ -50,9 +50,9 @@ namespace GarsaZo.Hub
             if (!RequestsClient.IsTitleValid(title)) throw new HubError(400, "Il titolo deve avere tra 2 e 80 caratteri.");
             string key = RequestsClient.NormalizeTitle(title);
             HubTranslationRequest q;
-            lock (Sync)
+            lock (_sync)
             {
-                foreach (HubTranslationRequest old in Requests)
+                foreach (HubTranslationRequest old in _requests)
                     if (RequestsClient.NormalizeTitle(old.Title) == key)
                         return HubResponse.Json(409, Obj(
                             "error", "Questo gioco è già stato richiesto: votalo invece di richiederlo di nuovo.",
@@ -67,7 +67,7 @@ namespace GarsaZo.Hub
                     Platform = platform.Length > 0 ? platform : RequestsClient.FixedPlatform,
                     Notes = r.JsonString("notes").Trim()
                 };
-                Requests.Add(q);
+                _requests.Add(q);
             }
             RecordActivity(me.Id, "REQUEST_CREATED", "", title, RequestPoints);
             return HubResponse.Json(201, Obj("id", q.Id));
@@ -81,9 +81,9 @@ namespace GarsaZo.Hub
             bool voted;
             int votes;
             string title;
-            lock (Sync)
+            lock (_sync)
             {
-                HubTranslationRequest q = Requests.Find(x => x.Id == id);
+                HubTranslationRequest q = _requests.Find(x => x.Id == id);
                 if (q == null) throw new HubError(404, "Richiesta non trovata.");
                 if (q.UserId == me.Id) throw new HubError(403, "Non puoi votare la tua richiesta.");
                 voted = q.Voters.Add(me.Id);
@@ -101,10 +101,10 @@ namespace GarsaZo.Hub
             int limit;
             if (!int.TryParse(r.Query("limit"), NumberStyles.Integer, CultureInfo.InvariantCulture, out limit)) limit = 20;
             limit = Math.Max(1, Math.Min(50, limit));
-            lock (Sync)
+            lock (_sync)
             {
                 List<KeyValuePair<HubUser, int>> rows = new List<KeyValuePair<HubUser, int>>();
-                foreach (HubUser u in Users.Values)
+                foreach (HubUser u in _users.Values)
                 {
                     int points = PointsOf(u.Id);
                     if (points > 0) rows.Add(new KeyValuePair<HubUser, int>(u, points));
@@ -118,11 +118,11 @@ namespace GarsaZo.Hub
             }
         }
 
-        /// <summary>Under Sync: how many requests the user is voting for now.</summary>
+        /// <summary>Under _sync: how many requests the user is voting for now.</summary>
         private int VotesGivenBy(int userId)
         {
             int n = 0;
-            foreach (HubTranslationRequest q in Requests)
+            foreach (HubTranslationRequest q in _requests)
                 if (q.Voters.Contains(userId)) n++;
             return n;
         }

@@ -7,21 +7,21 @@ namespace GarsaZo.Hub
 {
     public sealed class HubBeta
     {
-        public int Id;
-        public string GameId = "";
-        public string Title = "";
-        public string Version = "";
-        public string Instructions = "";
-        public string Status = "DRAFT";
-        public HashSet<int> Participants = new HashSet<int>();
-        public Dictionary<int, HubBetaResult> Results = new Dictionary<int, HubBetaResult>();
+        public int Id { get; set; }
+        public string GameId { get; set; } = "";
+        public string Title { get; set; } = "";
+        public string Version { get; set; } = "";
+        public string Instructions { get; set; } = "";
+        public string Status { get; set; } = "DRAFT";
+        public HashSet<int> Participants { get; set; } = new HashSet<int>();
+        public Dictionary<int, HubBetaResult> Results { get; set; } = new Dictionary<int, HubBetaResult>();
     }
 
     public sealed class HubBetaResult
     {
-        public string Outcome = "";
-        public string Notes = "";
-        public DateTime Completed = DateTime.UtcNow;
+        public string Outcome { get; set; } = "";
+        public string Notes { get; set; } = "";
+        public DateTime Completed { get; set; } = DateTime.UtcNow;
     }
 
     public sealed partial class HubServer
@@ -30,17 +30,17 @@ namespace GarsaZo.Hub
         private static readonly string[] BetaStatuses = { "DRAFT", "OPEN", "CLOSED" };
         private static readonly string[] BetaOutcomes = { "WORKS", "WORKS_WITH_ISSUES", "BROKEN" };
 
-        private readonly List<HubBeta> Betas = new List<HubBeta>();
+        private readonly List<HubBeta> _betas = new List<HubBeta>();
         private int _nextBetaId = 1;
 
         /// <summary>Drafts are left out of the public list.</summary>
         private HubResponse ListBetas(HubRequest r, bool admin)
         {
             HubUser me = admin ? RequireAdmin(r) : OptionalUser(r);
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                foreach (HubBeta b in Betas)
+                foreach (HubBeta b in _betas)
                     if (admin || b.Status != "DRAFT") list.Add(BetaJson(b, me));
                 return HubResponse.Json(200, Obj("betas", list));
             }
@@ -50,7 +50,7 @@ namespace GarsaZo.Hub
         {
             HubUser me = RequireUser(r);
             int id = IdParam(r, "id");
-            lock (Sync)
+            lock (_sync)
             {
                 HubBeta b = FindBeta(id);
                 if (b.Status != "OPEN") throw new HubError(409, "Questa beta non accetta iscrizioni.");
@@ -65,7 +65,7 @@ namespace GarsaZo.Hub
             int id = IdParam(r, "id");
             string outcome = OneOf(r.JsonString("outcome"), BetaOutcomes);
             if (outcome == null) throw new HubError(400, "Esito non valido.");
-            lock (Sync)
+            lock (_sync)
             {
                 HubBeta b = FindBeta(id);
                 if (!b.Participants.Contains(me.Id)) throw new HubError(403, "Iscriviti alla beta prima di inviare l'esito.");
@@ -87,7 +87,7 @@ namespace GarsaZo.Hub
             if (gameId.Length == 0 || title.Length == 0) throw new HubError(400, "Indica il gioco e il titolo della beta.");
             string status = r.JsonString("status").Trim().Length == 0 ? "DRAFT" : OneOf(r.JsonString("status"), BetaStatuses);
             if (status == null) throw new HubError(400, "Stato della beta non valido.");
-            lock (Sync)
+            lock (_sync)
             {
                 HubBeta b = new HubBeta
                 {
@@ -98,7 +98,7 @@ namespace GarsaZo.Hub
                     Instructions = r.JsonString("instructions").Trim(),
                     Status = status
                 };
-                Betas.Add(b);
+                _betas.Add(b);
                 return HubResponse.Json(201, Obj("beta", BetaJson(b, me)));
             }
         }
@@ -109,7 +109,7 @@ namespace GarsaZo.Hub
             int id = IdParam(r, "id");
             string status = OneOf(r.JsonString("status"), BetaStatuses);
             if (status == null) throw new HubError(400, "Stato della beta non valido.");
-            lock (Sync)
+            lock (_sync)
             {
                 HubBeta b = FindBeta(id);
                 b.Status = status;
@@ -121,7 +121,7 @@ namespace GarsaZo.Hub
         {
             RequireAdmin(r);
             int id = IdParam(r, "id");
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
                 foreach (KeyValuePair<int, HubBetaResult> kv in FindBeta(id).Results)
@@ -131,15 +131,15 @@ namespace GarsaZo.Hub
             }
         }
 
-        /// <summary>Under Sync; 404 when missing.</summary>
+        /// <summary>Under _sync; 404 when missing.</summary>
         private HubBeta FindBeta(int id)
         {
-            HubBeta b = Betas.Find(x => x.Id == id);
+            HubBeta b = _betas.Find(x => x.Id == id);
             if (b == null) throw new HubError(404, "Beta non trovata.");
             return b;
         }
 
-        /// <summary>Under Sync: the session with the caller's own flags (none for a guest).</summary>
+        /// <summary>Under _sync: the session with the caller's own flags (none for a guest).</summary>
         private static Dictionary<string, object> BetaJson(HubBeta b, HubUser me)
         {
             bool joined = me != null && b.Participants.Contains(me.Id);

@@ -7,31 +7,31 @@ namespace GarsaZo.Hub
 {
     public sealed class HubEvent
     {
-        public int Id;
-        public string Title = "";
-        public string Description = "";
-        public string GameId = "";
-        public string GoalMetric = "";
-        public int GoalValue;
-        public string Status = "";
-        public DateTime Created = DateTime.UtcNow;
+        public int Id { get; set; }
+        public string Title { get; set; } = "";
+        public string Description { get; set; } = "";
+        public string GameId { get; set; } = "";
+        public string GoalMetric { get; set; } = "";
+        public int GoalValue { get; set; }
+        public string Status { get; set; } = "";
+        public DateTime Created { get; set; } = DateTime.UtcNow;
     }
 
     public sealed partial class HubServer
     {
         private static readonly string[] EventStatuses = { "ACTIVE", "SCHEDULED", "COMPLETED", "CANCELLED" };
 
-        private readonly List<HubEvent> Events = new List<HubEvent>();
+        private readonly List<HubEvent> _events = new List<HubEvent>();
         private int _nextEventId = 1;
 
         /// <summary>Cancelled events are left out of the public list.</summary>
         private HubResponse ListEvents(HubRequest r, bool admin)
         {
             HubUser me = admin ? RequireAdmin(r) : OptionalUser(r);
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                foreach (HubEvent e in Events)
+                foreach (HubEvent e in _events)
                     if (admin || e.Status != "CANCELLED") list.Add(EventJson(e, me));
                 return HubResponse.Json(200, Obj("events", list));
             }
@@ -49,7 +49,7 @@ namespace GarsaZo.Hub
             string status = r.JsonString("status").Trim().Length == 0 ? "ACTIVE" : OneOf(r.JsonString("status"), EventStatuses);
             if (status == null) throw new HubError(400, "Stato dell'evento non valido.");
             string metric = r.JsonString("goalMetric").Trim();
-            lock (Sync)
+            lock (_sync)
             {
                 HubEvent e = new HubEvent
                 {
@@ -61,7 +61,7 @@ namespace GarsaZo.Hub
                     GoalValue = goal,
                     Status = status
                 };
-                Events.Add(e);
+                _events.Add(e);
                 return HubResponse.Json(201, Obj("event", EventJson(e, me)));
             }
         }
@@ -72,22 +72,24 @@ namespace GarsaZo.Hub
             int id = IdParam(r, "id");
             string status = OneOf(r.JsonString("status"), EventStatuses);
             if (status == null) throw new HubError(400, "Stato dell'evento non valido.");
-            lock (Sync)
+            lock (_sync)
             {
-                HubEvent e = Events.Find(x => x.Id == id);
+                HubEvent e = _events.Find(x => x.Id == id);
                 if (e == null) throw new HubError(404, "Evento non trovato.");
                 e.Status = status;
                 return HubResponse.Json(200, Obj("event", EventJson(e, me)));
             }
         }
 
-        /// <summary>Under Sync. Only the acceptedTranslations metric is counted; others stay at 0.</summary>
+        /// <summary>Under _sync. Only the acceptedTranslations metric is counted; others stay at 0.</summary>
         private Dictionary<string, object> EventJson(HubEvent e, HubUser me)
         {
             int current = 0, mine = 0;
             HashSet<int> contributors = new HashSet<int>();
-            if (e.GoalMetric == "acceptedTranslations")
-                foreach (HubActivity a in Activity)
+            // The translations accepted by everyone: the one metric counted as a community goal.
+            bool communityGoal = e.GoalMetric == "acceptedTranslations";
+            if (communityGoal)
+                foreach (HubActivity a in _activity)
                     if (a.Kind == "TRANSLATION_ACCEPTED" && SameGame(a.GameId, e.GameId) && a.At >= e.Created)
                     {
                         current++;
@@ -97,7 +99,8 @@ namespace GarsaZo.Hub
             return Obj("id", e.Id, "title", e.Title, "description", e.Description, "gameId", e.GameId,
                 "goalMetric", e.GoalMetric, "goalValue", e.GoalValue, "currentValue", current, "status", e.Status,
                 "myContributions", mine, "contributorCount", contributors.Count,
-                "percent", Math.Min(100, current * 100 / e.GoalValue), "isCommunityGoal", true);
+                "percent", Math.Min(100, current * 100 / e.GoalValue),
+                "isCommunityGoal", communityGoal);
         }
     }
 }

@@ -7,28 +7,28 @@ namespace GarsaZo.Hub
 {
     public sealed class HubGlossaryTerm
     {
-        public int Id;
-        public int UserId;
-        public string GameId = "";
-        public string SourceTerm = "";
-        public string ItalianTerm = "";
-        public string Notes = "";
+        public int Id { get; set; }
+        public int UserId { get; set; }
+        public string GameId { get; set; } = "";
+        public string SourceTerm { get; set; } = "";
+        public string ItalianTerm { get; set; } = "";
+        public string Notes { get; set; } = "";
         /// <summary>PROPOSED, APPROVED (then part of the game's glossary) or REJECTED.</summary>
-        public string Status = "PROPOSED";
+        public string Status { get; set; } = "PROPOSED";
     }
 
     public sealed partial class HubServer
     {
-        private readonly List<HubGlossaryTerm> GlossaryTerms = new List<HubGlossaryTerm>();
+        private readonly List<HubGlossaryTerm> _glossaryTerms = new List<HubGlossaryTerm>();
         private int _nextGlossaryId = 1;
 
         private HubResponse GameGlossary(HubRequest r)
         {
             string gameId = r.Param("gameId").Trim();
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                foreach (HubGlossaryTerm t in GlossaryTerms)
+                foreach (HubGlossaryTerm t in _glossaryTerms)
                     if (t.Status == "APPROVED" && SameGame(t.GameId, gameId))
                         list.Add(Obj("id", t.Id, "sourceTerm", t.SourceTerm, "italianTerm", t.ItalianTerm, "notes", t.Notes));
                 return HubResponse.Json(200, Obj("entries", list));
@@ -41,7 +41,7 @@ namespace GarsaZo.Hub
             string source = r.JsonString("sourceTerm").Trim();
             string italian = r.JsonString("italianTerm").Trim();
             if (source.Length == 0 || italian.Length == 0) throw new HubError(400, "Scrivi il termine originale e la sua traduzione.");
-            lock (Sync)
+            lock (_sync)
             {
                 HubGlossaryTerm t = new HubGlossaryTerm
                 {
@@ -52,7 +52,7 @@ namespace GarsaZo.Hub
                     ItalianTerm = italian,
                     Notes = r.JsonString("notes").Trim()
                 };
-                GlossaryTerms.Add(t);
+                _glossaryTerms.Add(t);
                 return HubResponse.Json(201, Obj("id", t.Id));
             }
         }
@@ -62,10 +62,10 @@ namespace GarsaZo.Hub
         {
             RequireAdmin(r);
             string status = r.Query("status").Trim();
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                foreach (HubGlossaryTerm t in GlossaryTerms)
+                foreach (HubGlossaryTerm t in _glossaryTerms)
                     if (status.Length == 0 || string.Equals(t.Status, status, StringComparison.OrdinalIgnoreCase))
                         list.Add(Obj("id", t.Id, "gameId", t.GameId, "sourceTerm", t.SourceTerm, "italianTerm", t.ItalianTerm,
                             "notes", t.Notes, "status", t.Status, "nickname", NicknameOf(t.UserId)));
@@ -77,9 +77,9 @@ namespace GarsaZo.Hub
         {
             RequireAdmin(r);
             int id = IdParam(r, "id");
-            lock (Sync)
+            lock (_sync)
             {
-                HubGlossaryTerm t = GlossaryTerms.Find(x => x.Id == id);
+                HubGlossaryTerm t = _glossaryTerms.Find(x => x.Id == id);
                 if (t == null) throw new HubError(404, "Proposta non trovata.");
                 if (t.Status != "PROPOSED") throw new HubError(409, "Questa proposta è già stata revisionata.");
                 t.Status = approve ? "APPROVED" : "REJECTED";

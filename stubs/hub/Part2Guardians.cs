@@ -7,14 +7,14 @@ namespace GarsaZo.Hub
 {
     public sealed class HubGuardian
     {
-        public string GameId = "";
-        public int UserId;
-        public DateTime Assigned = DateTime.UtcNow;
+        public string GameId { get; set; } = "";
+        public int UserId { get; set; }
+        public DateTime Assigned { get; set; } = DateTime.UtcNow;
     }
 
     public sealed partial class HubServer
     {
-        private readonly List<HubGuardian> Guardians = new List<HubGuardian>();
+        private readonly List<HubGuardian> _guardians = new List<HubGuardian>();
 
         private HubResponse GameGuardians(HubRequest r)
         {
@@ -42,11 +42,11 @@ namespace GarsaZo.Hub
         {
             RequireAdmin(r);
             string gameId = r.Param("gameId").Trim();
-            lock (Sync)
+            lock (_sync)
             {
                 Dictionary<int, int> actions = new Dictionary<int, int>();
-                foreach (HubActivity a in Activity)
-                    if (SameGame(a.GameId, gameId) && Users.ContainsKey(a.UserId) && !IsGuardian(a.UserId, gameId))
+                foreach (HubActivity a in _activity)
+                    if (SameGame(a.GameId, gameId) && _users.ContainsKey(a.UserId) && !IsGuardian(a.UserId, gameId))
                         actions[a.UserId] = (actions.ContainsKey(a.UserId) ? actions[a.UserId] : 0) + 1;
                 Dictionary<int, int> accepted = new Dictionary<int, int>();
                 foreach (int id in actions.Keys) accepted[id] = AcceptedOnGame(id, gameId);
@@ -66,15 +66,15 @@ namespace GarsaZo.Hub
             RequireAdmin(r);
             string gameId = r.Param("gameId").Trim();
             int userId = JsonInt(r, "userId", 0);
-            lock (Sync)
+            lock (_sync)
             {
-                if (!Users.ContainsKey(userId)) throw new HubError(404, "Utente non trovato.");
-                HubGuardian g = Guardians.Find(x => x.UserId == userId && SameGame(x.GameId, gameId));
+                if (!_users.ContainsKey(userId)) throw new HubError(404, "Utente non trovato.");
+                HubGuardian g = _guardians.Find(x => x.UserId == userId && SameGame(x.GameId, gameId));
                 int status = 200;
                 if (g == null)
                 {
                     g = new HubGuardian { GameId = gameId, UserId = userId };
-                    Guardians.Add(g);
+                    _guardians.Add(g);
                     status = 201;
                 }
                 return HubResponse.Json(status, Obj("guardian", GuardianJson(g)));
@@ -86,9 +86,9 @@ namespace GarsaZo.Hub
             RequireAdmin(r);
             string gameId = r.Param("gameId").Trim();
             int userId = IdParam(r, "userId");
-            lock (Sync)
+            lock (_sync)
             {
-                if (Guardians.RemoveAll(x => x.UserId == userId && SameGame(x.GameId, gameId)) == 0)
+                if (_guardians.RemoveAll(x => x.UserId == userId && SameGame(x.GameId, gameId)) == 0)
                     throw new HubError(404, "Questo utente non è Guardian del gioco.");
             }
             return HubResponse.Json(200, Obj("ok", true));
@@ -96,26 +96,26 @@ namespace GarsaZo.Hub
 
         private HubResponse GuardianList(string key, Predicate<HubGuardian> which)
         {
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                foreach (HubGuardian g in Guardians)
+                foreach (HubGuardian g in _guardians)
                     if (which(g)) list.Add(GuardianJson(g));
                 return HubResponse.Json(200, Obj(key, list));
             }
         }
 
-        /// <summary>Under Sync.</summary>
+        /// <summary>Under _sync.</summary>
         private bool IsGuardian(int userId, string gameId)
         {
-            return Guardians.Exists(g => g.UserId == userId && SameGame(g.GameId, gameId));
+            return _guardians.Exists(g => g.UserId == userId && SameGame(g.GameId, gameId));
         }
 
-        /// <summary>Under Sync: the user's translations accepted on the game.</summary>
+        /// <summary>Under _sync: the user's translations accepted on the game.</summary>
         private int AcceptedOnGame(int userId, string gameId)
         {
             int n = 0;
-            foreach (HubActivity a in Activity)
+            foreach (HubActivity a in _activity)
                 if (a.UserId == userId && a.Kind == "TRANSLATION_ACCEPTED" && SameGame(a.GameId, gameId)) n++;
             return n;
         }

@@ -9,42 +9,42 @@ namespace GarsaZo.Hub
 {
     public sealed class HubLabString
     {
-        public int Id;
-        public string GameId = "";
-        public string Source = "";
-        public string Context = "";
-        public string Key = "";
+        public int Id { get; set; }
+        public string GameId { get; set; } = "";
+        public string Source { get; set; } = "";
+        public string Context { get; set; } = "";
+        public string Key { get; set; } = "";
     }
 
     public sealed class HubLabProposal
     {
-        public int Id;
-        public int StringId;
-        public int UserId;
-        public string TextIt = "";
-        public string Note = "";
+        public int Id { get; set; }
+        public int StringId { get; set; }
+        public int UserId { get; set; }
+        public string TextIt { get; set; } = "";
+        public string Note { get; set; } = "";
         /// <summary>pending, accepted (the string's current Italian) or superseded (accepted, then replaced).</summary>
-        public string Status = "pending";
-        public bool Highlighted;
-        public HashSet<int> Voters = new HashSet<int>();
-        public DateTime Accepted;
+        public string Status { get; set; } = "pending";
+        public bool Highlighted { get; set; }
+        public HashSet<int> Voters { get; set; } = new HashSet<int>();
+        public DateTime Accepted { get; set; }
     }
 
     public sealed class HubLabComment
     {
-        public int Id;
-        public int ProposalId;
-        public int UserId;
-        public string Body = "";
+        public int Id { get; set; }
+        public int ProposalId { get; set; }
+        public int UserId { get; set; }
+        public string Body { get; set; } = "";
     }
 
     public sealed partial class HubServer
     {
         private const int AcceptedTranslationPoints = 10;
 
-        private readonly List<HubLabString> LabStringList = new List<HubLabString>();
-        private readonly List<HubLabProposal> LabProposals = new List<HubLabProposal>();
-        private readonly List<HubLabComment> LabCommentList = new List<HubLabComment>();
+        private readonly List<HubLabString> _labStringList = new List<HubLabString>();
+        private readonly List<HubLabProposal> _labProposals = new List<HubLabProposal>();
+        private readonly List<HubLabComment> _labCommentList = new List<HubLabComment>();
         private int _nextLabStringId = 1;
         private int _nextLabProposalId = 1;
         private int _nextLabCommentId = 1;
@@ -53,34 +53,32 @@ namespace GarsaZo.Hub
         {
             string gameId = r.Query("gameId").Trim();
             if (gameId.Length == 0) throw new HubError(400, "Indica il gioco.");
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                foreach (HubLabString s in LabStringList)
+                foreach (HubLabString s in _labStringList)
                     if (SameGame(s.GameId, gameId))
                         list.Add(Obj("id", s.Id, "gameId", s.GameId, "source", s.Source, "context", s.Context, "key", s.Key,
-                            "proposals", LabProposals.FindAll(p => p.StringId == s.Id).Count));
+                            "proposals", _labProposals.FindAll(p => p.StringId == s.Id).Count));
                 return HubResponse.Json(200, Obj("strings", list));
             }
         }
 
-        /// <summary>The string and its proposals; voted and mine are relative to the caller, if any.</summary>
+        /// <summary>The proposals of a string (404 for an unknown one); voted and mine are relative to the caller, if any.</summary>
         private HubResponse LabString(HubRequest r)
         {
             HubUser me = OptionalUser(r);
             int id = IdParam(r, "id");
-            lock (Sync)
+            lock (_sync)
             {
-                HubLabString s = FindLabString(id);
+                FindLabString(id);
                 List<object> proposals = new List<object>();
-                foreach (HubLabProposal p in LabProposals)
+                foreach (HubLabProposal p in _labProposals)
                     if (p.StringId == id)
                         proposals.Add(Obj("id", p.Id, "textIt", p.TextIt, "note", p.Note, "nickname", NicknameOf(p.UserId),
                             "status", p.Status, "votes", p.Voters.Count, "voted", me != null && p.Voters.Contains(me.Id),
                             "mine", me != null && p.UserId == me.Id, "highlighted", p.Highlighted));
-                return HubResponse.Json(200, Obj(
-                    "string", Obj("id", s.Id, "gameId", s.GameId, "source", s.Source, "context", s.Context, "key", s.Key),
-                    "proposals", proposals));
+                return HubResponse.Json(200, Obj("proposals", proposals));
             }
         }
 
@@ -91,11 +89,11 @@ namespace GarsaZo.Hub
             string text = r.JsonString("textIt").Trim();
             if (text.Length == 0) throw new HubError(400, "Scrivi la traduzione proposta.");
             HubLabProposal p;
-            lock (Sync)
+            lock (_sync)
             {
                 HubLabString s = FindLabString(id);
                 p = new HubLabProposal { Id = _nextLabProposalId++, StringId = id, UserId = me.Id, TextIt = text, Note = r.JsonString("note").Trim() };
-                LabProposals.Add(p);
+                _labProposals.Add(p);
                 RecordActivity(me.Id, "TRANSLATION_PROPOSED", s.GameId, "Nuova proposta nel Laboratorio");
             }
             return HubResponse.Json(201, Obj("id", p.Id));
@@ -109,7 +107,7 @@ namespace GarsaZo.Hub
         {
             HubUser me = RequireUser(r);
             int id = IdParam(r, "id");
-            lock (Sync)
+            lock (_sync)
             {
                 HubLabProposal p = FindLabProposal(id);
                 if (p.UserId == me.Id) throw new HubError(403, "Non puoi votare la tua proposta.");
@@ -119,7 +117,7 @@ namespace GarsaZo.Hub
                 if (voted) RecordActivity(me.Id, "LAB_VOTE", gameId, "Voto a una proposta del Laboratorio");
                 if (p.Status == "pending" && p.Voters.Count >= ApiPaths.LabVoteThreshold)
                 {
-                    foreach (HubLabProposal old in LabProposals)
+                    foreach (HubLabProposal old in _labProposals)
                         if (old.StringId == p.StringId && old.Status == "accepted") old.Status = "superseded";
                     p.Status = "accepted";
                     p.Accepted = DateTime.UtcNow;
@@ -134,11 +132,11 @@ namespace GarsaZo.Hub
         {
             HubUser me = OptionalUser(r);
             int id = IdParam(r, "id");
-            lock (Sync)
+            lock (_sync)
             {
                 FindLabProposal(id);
                 List<object> list = new List<object>();
-                foreach (HubLabComment c in LabCommentList)
+                foreach (HubLabComment c in _labCommentList)
                     if (c.ProposalId == id)
                         list.Add(Obj("id", c.Id, "body", c.Body, "nickname", NicknameOf(c.UserId), "mine", me != null && c.UserId == me.Id));
                 return HubResponse.Json(200, Obj("comments", list));
@@ -151,11 +149,11 @@ namespace GarsaZo.Hub
             int id = IdParam(r, "id");
             string body = r.JsonString("body").Trim();
             if (body.Length == 0) throw new HubError(400, "Scrivi il commento.");
-            lock (Sync)
+            lock (_sync)
             {
                 FindLabProposal(id);
                 HubLabComment c = new HubLabComment { Id = _nextLabCommentId++, ProposalId = id, UserId = me.Id, Body = body };
-                LabCommentList.Add(c);
+                _labCommentList.Add(c);
                 return HubResponse.Json(201, Obj("id", c.Id));
             }
         }
@@ -166,7 +164,7 @@ namespace GarsaZo.Hub
             HubUser me = RequireUser(r);
             int id = IdParam(r, "id");
             bool highlighted = r.JsonString("highlighted") == "true";
-            lock (Sync)
+            lock (_sync)
             {
                 HubLabProposal p = FindLabProposal(id);
                 if (!me.IsAdmin && !IsGuardian(me.Id, FindLabString(p.StringId).GameId))
@@ -184,9 +182,9 @@ namespace GarsaZo.Hub
             string gameId = r.JsonString("gameId").Trim();
             string key = r.JsonString("sourceKey").Trim();
             if (gameId.Length == 0 || key.Length == 0) throw new HubError(400, "Gioco o chiave della stringa mancante.");
-            lock (Sync)
+            lock (_sync)
             {
-                HubLabString s = LabStringList.Find(x => SameGame(x.GameId, gameId) && x.Key == key);
+                HubLabString s = _labStringList.Find(x => SameGame(x.GameId, gameId) && x.Key == key);
                 if (s != null) return HubResponse.Json(200, Obj("id", s.Id));
                 string context = r.JsonString("context").Trim();
                 s = new HubLabString
@@ -197,7 +195,7 @@ namespace GarsaZo.Hub
                     Context = context.Length == 0 ? "altro" : context,
                     Key = key
                 };
-                LabStringList.Add(s);
+                _labStringList.Add(s);
                 return HubResponse.Json(201, Obj("id", s.Id));
             }
         }
@@ -206,7 +204,7 @@ namespace GarsaZo.Hub
         private HubResponse LabOverlay(HubRequest r)
         {
             string gameId = r.Param("gameId").Trim();
-            lock (Sync)
+            lock (_sync)
             {
                 List<HubLabProposal> accepted = AcceptedOn(gameId);
                 DateTime latest = DateTime.MinValue;
@@ -219,7 +217,7 @@ namespace GarsaZo.Hub
         private HubResponse LabOverlayFile(HubRequest r)
         {
             string gameId = r.Param("gameId").Trim();
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> patches = new List<object>();
                 foreach (HubLabProposal p in AcceptedOn(gameId))
@@ -240,18 +238,18 @@ namespace GarsaZo.Hub
         {
             string gameId = r.Param("gameId").Trim();
             string version = r.Param("version").Trim();
-            lock (Sync)
+            lock (_sync)
             {
                 List<KeyValuePair<int, string>> who = new List<KeyValuePair<int, string>>();
                 Dictionary<string, int> counts = new Dictionary<string, int>();
                 int corrections = 0;
-                foreach (HubLabProposal p in LabProposals)
+                foreach (HubLabProposal p in _labProposals)
                 {
                     if (p.Status == "pending" || !SameGame(FindLabString(p.StringId).GameId, gameId)) continue;
                     corrections++;
                     Credit(who, counts, p.UserId, "traduzione");
                 }
-                foreach (HubBeta b in Betas)
+                foreach (HubBeta b in _betas)
                     if (SameGame(b.GameId, gameId) && b.Version == version)
                         foreach (int userId in b.Results.Keys) Credit(who, counts, userId, "beta test");
                 who.Sort((a, b) => counts[b.Key + "|" + b.Value].CompareTo(counts[a.Key + "|" + a.Value]));
@@ -281,24 +279,24 @@ namespace GarsaZo.Hub
             counts[key]++;
         }
 
-        /// <summary>Under Sync: the proposals that are the current Italian of a string of the game.</summary>
+        /// <summary>Under _sync: the proposals that are the current Italian of a string of the game.</summary>
         private List<HubLabProposal> AcceptedOn(string gameId)
         {
-            return LabProposals.FindAll(p => p.Status == "accepted" && SameGame(FindLabString(p.StringId).GameId, gameId));
+            return _labProposals.FindAll(p => p.Status == "accepted" && SameGame(FindLabString(p.StringId).GameId, gameId));
         }
 
-        /// <summary>Under Sync; 404 when missing.</summary>
+        /// <summary>Under _sync; 404 when missing.</summary>
         private HubLabString FindLabString(int id)
         {
-            HubLabString s = LabStringList.Find(x => x.Id == id);
+            HubLabString s = _labStringList.Find(x => x.Id == id);
             if (s == null) throw new HubError(404, "Stringa non trovata.");
             return s;
         }
 
-        /// <summary>Under Sync; 404 when missing.</summary>
+        /// <summary>Under _sync; 404 when missing.</summary>
         private HubLabProposal FindLabProposal(int id)
         {
-            HubLabProposal p = LabProposals.Find(x => x.Id == id);
+            HubLabProposal p = _labProposals.Find(x => x.Id == id);
             if (p == null) throw new HubError(404, "Proposta non trovata.");
             return p;
         }

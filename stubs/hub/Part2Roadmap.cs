@@ -7,9 +7,9 @@ namespace GarsaZo.Hub
 {
     public sealed class HubRoadmapEntry
     {
-        public string Stage = "REQUESTED";
-        public string StatusReason = "";
-        public string LinkedGameId = "";
+        public string Stage { get; set; } = "REQUESTED";
+        public string StatusReason { get; set; } = "";
+        public string LinkedGameId { get; set; } = "";
     }
 
     public sealed partial class HubServer
@@ -29,16 +29,16 @@ namespace GarsaZo.Hub
         };
 
         /// <summary>Roadmap state by request id; a request without one is at REQUESTED.</summary>
-        private readonly Dictionary<int, HubRoadmapEntry> RoadmapEntries = new Dictionary<int, HubRoadmapEntry>();
+        private readonly Dictionary<int, HubRoadmapEntry> _roadmapEntries = new Dictionary<int, HubRoadmapEntry>();
 
         /// <summary>Every request, most voted first.</summary>
         private HubResponse Roadmap(HubRequest r)
         {
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> stages = new List<object>();
                 foreach (string[] s in RoadmapStages) stages.Add(Obj("code", s[0], "label", s[1]));
-                List<HubTranslationRequest> sorted = new List<HubTranslationRequest>(Requests);
+                List<HubTranslationRequest> sorted = new List<HubTranslationRequest>(_requests);
                 sorted.Sort((a, b) => a.Voters.Count != b.Voters.Count ? b.Voters.Count.CompareTo(a.Voters.Count) : a.Id.CompareTo(b.Id));
                 List<object> items = new List<object>();
                 foreach (HubTranslationRequest q in sorted) items.Add(RoadmapItemJson(q));
@@ -54,11 +54,11 @@ namespace GarsaZo.Hub
             foreach (string[] s in RoadmapStages)
                 if (string.Equals(s[0], r.JsonString("stage").Trim(), StringComparison.OrdinalIgnoreCase)) stage = s[0];
             if (stage == null) throw new HubError(400, "Fase della roadmap non valida.");
-            lock (Sync)
+            lock (_sync)
             {
-                HubTranslationRequest q = Requests.Find(x => x.Id == id);
+                HubTranslationRequest q = _requests.Find(x => x.Id == id);
                 if (q == null) throw new HubError(404, "Richiesta non trovata.");
-                RoadmapEntries[id] = new HubRoadmapEntry
+                _roadmapEntries[id] = new HubRoadmapEntry
                 {
                     Stage = stage,
                     StatusReason = r.JsonString("statusReason").Trim(),
@@ -68,11 +68,11 @@ namespace GarsaZo.Hub
             }
         }
 
-        /// <summary>Under Sync.</summary>
+        /// <summary>Under _sync.</summary>
         private Dictionary<string, object> RoadmapItemJson(HubTranslationRequest q)
         {
             HubRoadmapEntry e;
-            if (!RoadmapEntries.TryGetValue(q.Id, out e)) e = new HubRoadmapEntry();
+            if (!_roadmapEntries.TryGetValue(q.Id, out e)) e = new HubRoadmapEntry();
             string label = "";
             foreach (string[] s in RoadmapStages)
                 if (s[0] == e.Stage) label = s[1];

@@ -62,11 +62,11 @@ namespace GarsaZo.Hub
             Map("GET", "/api/v1/community/games/{gameId}/releases/{version}/credits", ReleaseCredits);
         }
 
-        /// <summary>Under Sync: the user's nickname, "" for an account that was deleted.</summary>
+        /// <summary>Under _sync: the user's nickname, "" for an account that was deleted.</summary>
         private string NicknameOf(int userId)
         {
             HubUser u;
-            return Users.TryGetValue(userId, out u) ? u.Nickname : "";
+            return _users.TryGetValue(userId, out u) ? u.Nickname : "";
         }
 
         /// <summary>An int member of the JSON body, or the fallback when missing or not an integer.</summary>

@@ -43,13 +43,6 @@ namespace GarsaZo.Hub
                 Console.Error.WriteLine("--sign-seed e --key-id vanno dati insieme");
                 return 2;
             }
-            // The hub signs only with a key of its own, never under the launcher's built-in ids.
-            if (string.Equals(settings.KeyId, ReleaseKeyring.DevKeyId, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(settings.KeyId, ReleaseKeyring.ProdKeyId, StringComparison.OrdinalIgnoreCase))
-            {
-                Console.Error.WriteLine("--key-id non puo' essere una chiave del launcher");
-                return 2;
-            }
             if (!settings.Url.EndsWith("/", StringComparison.Ordinal)) settings.Url += "/";
 
             using (HubServer server = new HubServer(settings))
