@@ -23,9 +23,9 @@ namespace GarsaZo.Hub
             if (weak != null) throw new HubError(400, weak);
 
             HubUser user;
-            lock (Sync)
+            lock (_sync)
             {
-                foreach (HubUser u in Users.Values)
+                foreach (HubUser u in _users.Values)
                 {
                     if (u.Email == email) throw new HubError(409, "Esiste già un account con questa email.");
                     if (string.Equals(u.Nickname, nickname, StringComparison.OrdinalIgnoreCase))
@@ -36,10 +36,10 @@ namespace GarsaZo.Hub
                     Id = _nextUserId++,
                     Email = email,
                     Nickname = nickname,
-                    PasswordHash = HashPassword(password),
+                    Password = password,
                     IsAdmin = _settings.AdminEmails.Contains(email)
                 };
-                Users[user.Id] = user;
+                _users[user.Id] = user;
             }
             return HubResponse.Json(201, AuthBody(user));
         }
@@ -48,10 +48,10 @@ namespace GarsaZo.Hub
         {
             string email = r.JsonString("email").Trim().ToLowerInvariant();
             string password = r.JsonString("password");
-            lock (Sync)
+            lock (_sync)
             {
-                foreach (HubUser u in Users.Values)
-                    if (u.Email == email && CheckPassword(password, u.PasswordHash))
+                foreach (HubUser u in _users.Values)
+                    if (u.Email == email && u.Password == password)
                         return HubResponse.Json(200, AuthBody(u));
             }
             // Not 401: that status is kept for a missing or unknown token.
@@ -61,7 +61,7 @@ namespace GarsaZo.Hub
         private HubResponse Logout(HubRequest r)
         {
             RequireUser(r);
-            lock (Sync) Tokens.Remove(r.Token);
+            lock (_sync) _tokens.Remove(r.Token);
             return HubResponse.Json(200, Obj("ok", true));
         }
 
@@ -76,11 +76,11 @@ namespace GarsaZo.Hub
         private HubResponse GetMe(HubRequest r)
         {
             HubUser me = RequireUser(r);
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> reports = new List<object>();
                 int fixedCount = 0, open = 0, inProgress = 0;
-                foreach (HubReport rep in Reports)
+                foreach (HubReport rep in _reports)
                 {
                     if (rep.UserId != me.Id) continue;
                     reports.Add(Obj("id", rep.Id, "gameId", rep.GameId, "type", rep.Type, "status", rep.Status, "note", rep.Note));
@@ -88,13 +88,18 @@ namespace GarsaZo.Hub
                     else if (rep.Status == "open") open++;
                     else if (rep.Status == "in_progress") inProgress++;
                 }
+                // The user's own requests and the ones they voted for.
                 List<object> requests = new List<object>();
-                foreach (HubTranslationRequest q in Requests)
-                    if (q.UserId == me.Id) requests.Add(RequestJson(q, me));
+                int mine = 0;
+                foreach (HubTranslationRequest q in _requests)
+                {
+                    if (q.UserId == me.Id) mine++;
+                    if (q.UserId == me.Id || q.Voters.Contains(me.Id)) requests.Add(RequestJson(q, me));
+                }
                 return HubResponse.Json(200, Obj(
                     "user", UserJson(me),
                     "stats", Obj("punti", PointsOf(me.Id), "segnalazioni", reports.Count, "sistemate", fixedCount,
-                        "votiDati", VotesGivenBy(me.Id), "aperte", open, "inCorso", inProgress, "richiesteMie", requests.Count),
+                        "votiDati", VotesGivenBy(me.Id), "aperte", open, "inCorso", inProgress, "richiesteMie", mine),
                     "segnalazioni", reports,
                     "richieste", requests));
             }
@@ -104,13 +109,13 @@ namespace GarsaZo.Hub
         {
             HubUser me = RequireUser(r);
             string weak = AccountValidators.StrongPasswordMessage(r.JsonString("newPassword"));
-            lock (Sync)
+            lock (_sync)
             {
                 // Not 401, which would log the user out.
-                if (!CheckPassword(r.JsonString("currentPassword"), me.PasswordHash))
+                if (r.JsonString("currentPassword") != me.Password)
                     throw new HubError(403, "La password attuale non è corretta.");
                 if (weak != null) throw new HubError(400, weak);
-                me.PasswordHash = HashPassword(r.JsonString("newPassword"));
+                me.Password = r.JsonString("newPassword");
             }
             return HubResponse.Json(200, Obj("ok", true));
         }
@@ -118,9 +123,9 @@ namespace GarsaZo.Hub
         private HubResponse DeleteMe(HubRequest r)
         {
             HubUser me = RequireUser(r);
-            lock (Sync)
+            lock (_sync)
             {
-                if (!CheckPassword(r.JsonString("password"), me.PasswordHash))
+                if (r.JsonString("password") != me.Password)
                     throw new HubError(403, "Password non corretta.");
                 RemoveUser(me.Id);
             }
@@ -136,7 +141,7 @@ namespace GarsaZo.Hub
             string type = ImageType(part.Data);
             if (type != "image/png" && type != "image/jpeg")
                 throw new HubError(400, "L'avatar deve essere un'immagine PNG o JPEG.");
-            lock (Sync)
+            lock (_sync)
             {
                 me.Avatar = part.Data;
                 me.AvatarContentType = type;
@@ -147,7 +152,7 @@ namespace GarsaZo.Hub
         private HubResponse DeleteAvatar(HubRequest r)
         {
             HubUser me = RequireUser(r);
-            lock (Sync)
+            lock (_sync)
             {
                 me.Avatar = null;
                 me.AvatarContentType = "";
@@ -158,10 +163,10 @@ namespace GarsaZo.Hub
         private HubResponse GetAvatar(HubRequest r)
         {
             int id = IdParam(r, "userId");
-            lock (Sync)
+            lock (_sync)
             {
                 HubUser u;
-                if (!Users.TryGetValue(id, out u) || u.Avatar == null) throw new HubError(404, "Avatar non trovato.");
+                if (!_users.TryGetValue(id, out u) || u.Avatar == null) throw new HubError(404, "Avatar non trovato.");
                 return HubResponse.Bytes(200, u.Avatar, u.AvatarContentType);
             }
         }
@@ -169,15 +174,15 @@ namespace GarsaZo.Hub
         private HubResponse AdminListUsers(HubRequest r)
         {
             RequireAdmin(r);
-            lock (Sync)
+            lock (_sync)
             {
                 List<object> list = new List<object>();
-                foreach (HubUser u in Users.Values)
+                foreach (HubUser u in _users.Values)
                 {
                     int reports = 0, fixedCount = 0, requests = 0;
-                    foreach (HubReport rep in Reports)
+                    foreach (HubReport rep in _reports)
                         if (rep.UserId == u.Id) { reports++; if (rep.Status == "done") fixedCount++; }
-                    foreach (HubTranslationRequest q in Requests)
+                    foreach (HubTranslationRequest q in _requests)
                         if (q.UserId == u.Id) requests++;
                     list.Add(Obj("id", u.Id, "email", u.Email, "nickname", u.Nickname, "isAdmin", u.IsAdmin,
                         "points", PointsOf(u.Id), "segnalazioni", reports, "sistemate", fixedCount,
@@ -191,27 +196,34 @@ namespace GarsaZo.Hub
         {
             RequireAdmin(r);
             int id = IdParam(r, "userId");
-            lock (Sync)
+            lock (_sync)
             {
-                if (!Users.ContainsKey(id)) throw new HubError(404, "Utente non trovato.");
+                if (!_users.ContainsKey(id)) throw new HubError(404, "Utente non trovato.");
                 RemoveUser(id);
             }
             return HubResponse.Json(200, Obj("ok", true));
         }
 
         /// <summary>
-        /// Under Sync. The account, its sessions, its votes and its activity go; the reports and
-        /// requests it wrote stay, under the nickname they were sent with.
+        /// Under _sync. The account, its sessions, its requests, its votes and its activity go; its
+        /// reports stay in the admin queue with no nickname, on the report and in its thread.
         /// </summary>
         private void RemoveUser(int id)
         {
-            Users.Remove(id);
+            _users.Remove(id);
             List<string> tokens = new List<string>();
-            foreach (KeyValuePair<string, int> t in Tokens)
+            foreach (KeyValuePair<string, int> t in _tokens)
                 if (t.Value == id) tokens.Add(t.Key);
-            foreach (string t in tokens) Tokens.Remove(t);
-            foreach (HubTranslationRequest q in Requests) q.Voters.Remove(id);
-            Activity.RemoveAll(a => a.UserId == id);
+            foreach (string t in tokens) _tokens.Remove(t);
+            _requests.RemoveAll(q => q.UserId == id);
+            foreach (HubTranslationRequest q in _requests) q.Voters.Remove(id);
+            foreach (HubReport rep in _reports)
+            {
+                if (rep.UserId == id) rep.Nickname = "";
+                foreach (HubReportMessage m in rep.Messages)
+                    if (m.UserId == id) m.Nickname = "";
+            }
+            _activity.RemoveAll(a => a.UserId == id);
         }
 
         /// <summary>A new session token for the user, and the login/register body carrying it.</summary>
@@ -220,7 +232,7 @@ namespace GarsaZo.Hub
             byte[] raw = new byte[32];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(raw);
             string token = HexCodec.BytesToHex(raw);
-            lock (Sync) Tokens[token] = u.Id;
+            lock (_sync) _tokens[token] = u.Id;
             return Obj("token", token, "user", UserJson(u));
         }
 
@@ -229,34 +241,13 @@ namespace GarsaZo.Hub
             return Obj("id", u.Id, "email", u.Email, "nickname", u.Nickname, "isAdmin", u.IsAdmin);
         }
 
-        /// <summary>Under Sync: the sum of the points in the user's activity.</summary>
+        /// <summary>Under _sync: the sum of the points in the user's activity.</summary>
         private int PointsOf(int userId)
         {
             int points = 0;
-            foreach (HubActivity a in Activity)
+            foreach (HubActivity a in _activity)
                 if (a.UserId == userId) points += a.Points;
             return points;
-        }
-
-        private static string HashPassword(string password)
-        {
-            byte[] salt = new byte[16];
-            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
-            return HexCodec.BytesToHex(salt) + ":" + HexCodec.BytesToHex(Derive(password, salt));
-        }
-
-        private static bool CheckPassword(string password, string stored)
-        {
-            int colon = stored.IndexOf(':');
-            if (colon <= 0) return false;
-            byte[] expected = Derive(password ?? "", HexCodec.HexToBytes(stored.Substring(0, colon)));
-            return HexCodec.BytesToHex(expected) == stored.Substring(colon + 1);
-        }
-
-        private static byte[] Derive(string password, byte[] salt)
-        {
-            using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(password, salt, 10000))
-                return kdf.GetBytes(32);
         }
 
         /// <summary>The image type from the first bytes: PNG, JPEG, GIF or BMP, else "".</summary>

@@ -52,6 +52,16 @@ namespace GarsaZo.Tests.Hub
             Assert.Equal(3, me.Stats.Punti);
             Assert.True(me.Richieste.Single().Mine);
 
+            // A request voted for is listed too, marked as voted.
+            string other = _hub.NewUserToken("Altro");
+            int voted = RequestsClient.Create(_hub.Hub, other, "Votato gioco " + other.Substring(0, 8), "").Id;
+            Assert.True(RequestsClient.ToggleVote(_hub.Hub, token, voted).Voted);
+            me = MeClient.GetProfile(_hub.Hub, token);
+            MeProfileRequest seen = me.Richieste.Single(q => q.Id == voted);
+            Assert.True(seen.Voted);
+            Assert.False(seen.Mine);
+            Assert.Equal(1, me.Stats.RichiesteMie);
+
             Assert.Equal(401, MeClient.GetProfile(_hub.Hub, "sconosciuto").Status);
         }
 
@@ -82,6 +92,9 @@ namespace GarsaZo.Tests.Hub
         {
             string email = _hub.NewEmail();
             string token = _hub.Register(email, _hub.NewNickname("Addio"));
+            int request = RequestsClient.Create(_hub.Hub, token, "Addio gioco " + token.Substring(0, 8), "").Id;
+            int report = ReportsClient.Submit(_hub.Hub, token, "aniimo", "Aniimo", "Il menu opzioni è in inglese.", "error",
+                "1.2.0", "IT", "installata", "io", null, null).Id;
 
             MeMutateResult wrong = MeClient.DeleteAccount(_hub.Hub, token, "NonLaMia1");
             Assert.False(wrong.Ok);
@@ -90,6 +103,9 @@ namespace GarsaZo.Tests.Hub
             Assert.True(MeClient.DeleteAccount(_hub.Hub, token, HubFixture.Password).Ok);
             Assert.Equal(401, MeClient.GetProfile(_hub.Hub, token).Status);
             Assert.False(AuthClient.Login(_hub.Hub, email, HubFixture.Password).Ok);
+            // The requests go; the report stays in the admin queue with no name.
+            Assert.DoesNotContain(RequestsClient.List(_hub.Hub, null).Items, q => q.Id == request);
+            Assert.Equal("", ReportsClient.ListAdmin(_hub.Hub, _hub.AdminToken).Items.Single(i => i.Id == report).Nickname);
         }
 
         [Fact]

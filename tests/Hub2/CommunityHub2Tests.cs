@@ -31,6 +31,9 @@ namespace GarsaZo.Tests.Hub2
             Assert.Equal(nick, dash.Dashboard.Profile.Nickname);
             Assert.Equal(5, dash.Dashboard.Profile.Points);
             Assert.NotNull(dash.Dashboard.HomeNeeds.PrimaryCta);
+            // The quest to claim leads the quick actions; unfinished missions follow, Lab work opening the Lab.
+            Assert.Equal("claim", dash.Dashboard.CallsToAction.First().Code);
+            Assert.Equal("lab", dash.Dashboard.CallsToAction.Single(c => c.Code == "vote").Href);
             Assert.True(dash.Dashboard.Missions.Single(m => m.Kind == "REPORTING").CanClaim);
             Assert.Equal("IN_PROGRESS", dash.Dashboard.Missions.Single(m => m.Kind == "VOTING").Status);
 
