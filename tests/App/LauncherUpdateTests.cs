@@ -45,11 +45,12 @@ namespace GarsaZo.Tests.App
             Pubblica();
             CatalogDocument doc = CatalogDocumentLoader.Parse(
                 LauncherHttpClient.SendJson("GET", _hub.Hub + "/api/v1/catalog", null, null, 25).BodyText);
-            // The file changes after the catalog signed its SHA-256. With no manifest reachable the
-            // catalog's launcher fields are used, and their signature still verifies.
+            // The file changes after the catalog signed its SHA-256. The hub serves no manifest
+            // under this address, so the catalog's launcher fields are used, and their signature
+            // still verifies.
             File.WriteAllText(Path.Combine(_hub.DataDir, Pacchetto), "launcher alterato");
             InvalidOperationException ex = Assert.Throws<InvalidOperationException>(
-                () => UpdateUiActions.ScaricaPacchetto("http://127.0.0.1:9", doc, null));
+                () => UpdateUiActions.ScaricaPacchetto(_hub.Hub + "/assente", doc, null));
             Assert.Contains("non corrisponde", ex.Message);
             Assert.False(File.Exists(Path.Combine(LauncherPaths.CacheDir, "launcher", "GarsaZo-update.zip")));
         }

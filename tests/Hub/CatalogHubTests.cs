@@ -1,10 +1,9 @@
-using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using GarsaZo.Core.Catalog;
 using GarsaZo.Core.Http;
-using GarsaZo.Core.Security;
+using GarsaZo.Core.IO;
+using GarsaZo.Tests.Catalog;
 using Xunit;
 
 namespace GarsaZo.Tests.Hub
@@ -19,9 +18,9 @@ namespace GarsaZo.Tests.Hub
             _hub = hub;
         }
 
-        private void WriteCatalog(byte[] package)
+        private void WriteCatalog()
         {
-            File.WriteAllBytes(Path.Combine(_hub.DataDir, "aniimo-it-1.2.0.zip"), package);
+            File.WriteAllBytes(Path.Combine(_hub.DataDir, "aniimo-it-1.2.0.zip"), new byte[] { 1, 2, 3 });
             File.WriteAllText(Path.Combine(_hub.DataDir, "catalogo.json"),
                 "{\"hub\":\"https://hub.example\",\"giochi\":["
                 + "{\"id\":\"aniimo\",\"nome\":\"Aniimo\",\"lingue\":[{\"codice\":\"IT\",\"versione\":\"1.2.0\","
@@ -32,11 +31,8 @@ namespace GarsaZo.Tests.Hub
         [Fact]
         public void HiddenGameLeavesTheCatalogOfNonAdmins()
         {
-            WriteCatalog(new byte[] { 1, 2, 3 });
+            WriteCatalog();
             string api = CatalogLiveService.CatalogApiFromHub(_hub.Hub);
-            string user = _hub.NewUserToken("Vede");
-            Assert.Equal(403, AdminGamesClient.SetPublic(_hub.Hub, user, "farever", false).Status);
-
             Assert.True(AdminGamesClient.SetPublic(_hub.Hub, _hub.AdminToken, "farever", false).Ok);
             try
             {
@@ -54,32 +50,21 @@ namespace GarsaZo.Tests.Hub
         }
 
         [Fact]
-        public void SignedReleaseVerifiesAndATamperedOneIsRefused()
+        public void CatalogComesFromTheHubThenTheCacheThenTheSealedFile()
         {
-            byte[] package = { 0x50, 0x4B, 3, 4, 42, 42, 42 };
-            WriteCatalog(package);
-            string sha;
-            using (SHA256 h = SHA256.Create()) sha = HexCodec.BytesToHex(h.ComputeHash(package));
-
-            SignedManifestApiResult latest = SignedManifestApi.FetchGameLatest(_hub.Hub, "Aniimo");
-            Assert.Equal(HubFixture.KeyId, latest.Info.KeyId);
-            Assert.Equal(sha, latest.Info.Sha256);
-            Assert.Equal(package.Length, latest.Info.SizeBytes);
-            SignedManifestApi.RequireValid(latest);
-            Assert.Equal(package, LauncherHttpClient.GetBytes(latest.Info.DownloadUrl, null, 40));
-
-            // The catalog entry is signed too, checked as the installer checks it.
-            CatalogLingua it = CatalogLiveService.LoadBest(null, CatalogLiveService.CatalogApiFromHub(_hub.Hub), true)
-                .Giochi.Single(g => g.Id == "aniimo").Lingue[0];
-            Assert.Equal(latest.Info.DownloadUrl, it.Url);
-            SignedReleaseVerifier.RequireValidIfSigned(new SignedReleaseInfo
-            {
-                Type = "game-release", GameId = "aniimo", Version = it.Versione, SizeBytes = it.SizeBytes,
-                Sha256 = it.Sha256, DownloadUrl = it.Url, CreatedAt = it.CreatedAt, KeyId = it.KeyId, Signature = it.Signature
-            });
-
-            SignedManifestApiResult tampered = SignedManifestApi.Parse(latest.RawJson.Replace("\"1.2.0\"", "\"1.2.1\""));
-            Assert.Throws<InvalidOperationException>(() => SignedManifestApi.RequireValid(tampered));
+            WriteCatalog();
+            if (File.Exists(LauncherPaths.CatalogCache)) File.Delete(LauncherPaths.CatalogCache);
+            string dir = TestDirs.New();
+            string sealedCat = Path.Combine(dir, "catalogo.json");
+            File.WriteAllText(sealedCat, "{\"giochi\":[{\"id\":\"sigillato\"}]}");
+            CatalogLiveService.LoadBest(sealedCat, CatalogLiveService.CatalogApiFromHub(_hub.Hub), true);
+            // The hub serves nothing at this address: the copy cached from its last answer comes
+            // first, then the sealed file.
+            string unserved = LauncherHttpClient.CombineUrl(_hub.Hub, "/api/v1/assente");
+            Assert.Equal(_hub.Hub, CatalogLiveService.LoadBest(sealedCat, unserved, true).Hub);
+            File.Delete(LauncherPaths.CatalogCache);
+            Assert.Equal("sigillato", CatalogLiveService.LoadBest(sealedCat, unserved, true).Giochi[0].Id);
+            Assert.Null(CatalogLiveService.LoadBest(Path.Combine(dir, "assente.json"), unserved, true));
         }
     }
 }

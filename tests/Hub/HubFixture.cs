@@ -1,5 +1,5 @@
-// Part of the small working replacement of the hub for tests and local runs: the test fixture that
-// starts GarsaZo.Hub.exe in its own process on a free loopback port (one hub for all hub tests).
+// The tests' fixture that starts the hub stand-in (stubs/hub, GarsaZo.Hub.exe) in its own process
+// on a free loopback port: one hub for all hub tests.
 using System;
 using System.Diagnostics;
 using System.IO;

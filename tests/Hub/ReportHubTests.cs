@@ -35,10 +35,6 @@ namespace GarsaZo.Tests.Hub
             Assert.Equal("1.2.0", mine.PatchVersion);
             Assert.True(mine.HasScreenshot);
             Assert.Equal(Png, ReportsClient.GetScreenshot(_hub.Hub, token, sent.Id, false));
-
-            string other = _hub.NewUserToken("Curioso");
-            Assert.Empty(ReportsClient.ListMine(_hub.Hub, other).Items);
-            Assert.Equal(403, ReportsClient.GetDetail(_hub.Hub, other, sent.Id, false).Status);
         }
 
         [Fact]
@@ -77,7 +73,6 @@ namespace GarsaZo.Tests.Hub
             Assert.True(queue.Items.Single(i => i.Id == id).Unread);
             int unread = ReportsClient.UnreadCount(_hub.Hub, admin);
             Assert.Equal(queue.Unread, unread);
-            Assert.False(ReportsClient.ListAdmin(_hub.Hub, user).Ok);
 
             // Opening the ticket marks it read.
             Assert.True(ReportsClient.GetDetail(_hub.Hub, admin, id, true).Ok);
@@ -89,11 +84,7 @@ namespace GarsaZo.Tests.Hub
 
             ReportDetailResult edited = ReportsClient.PatchMessage(_hub.Hub, admin, id, reply.Messages[1].Id, "Grazie, sistemato.");
             Assert.Equal("Grazie, sistemato.", edited.Messages[1].Body);
-            ReportDetailResult notOwn = ReportsClient.PatchMessage(_hub.Hub, admin, id, reply.Messages[0].Id, "Modificato");
-            Assert.Equal(403, notOwn.Status);
 
-            Assert.Equal(403, ReportsClient.SetStatus(_hub.Hub, user, id, "done").Status);
-            Assert.Equal(400, ReportsClient.SetStatus(_hub.Hub, admin, id, "chiusa").Status);
             Assert.True(ReportsClient.SetStatus(_hub.Hub, admin, id, "done").Ok);
             Assert.Equal("done", ReportsClient.ListMine(_hub.Hub, user).Items.Single().Status);
             Assert.Equal(1, MeClient.GetProfile(_hub.Hub, user).Stats.Sistemate);

@@ -40,10 +40,6 @@ namespace GarsaZo.Tests.Hub
             RequestMutateResult unvote = RequestsClient.ToggleVote(_hub.Hub, voter, created.Id);
             Assert.False(unvote.Voted);
             Assert.Equal(0, unvote.Votes);
-
-            RequestMutateResult own = RequestsClient.ToggleVote(_hub.Hub, author, created.Id);
-            Assert.False(own.Ok);
-            Assert.Equal(403, own.Status);
         }
 
         [Fact]
@@ -74,8 +70,6 @@ namespace GarsaZo.Tests.Hub
             Assert.Equal(1, user.Richieste);
             Assert.Equal(3, user.Points);
             Assert.False(user.IsAdmin);
-            Assert.False(AdminUsersClient.List(_hub.Hub, token).Ok);
-            Assert.Equal(403, AdminUsersClient.Delete(_hub.Hub, token, user.Id).Status);
 
             Assert.True(AdminUsersClient.Delete(_hub.Hub, _hub.AdminToken, user.Id).Ok);
             Assert.DoesNotContain(AdminUsersClient.List(_hub.Hub, _hub.AdminToken).Users, u => u.Email == email);

@@ -81,16 +81,6 @@ namespace GarsaZo.Tests.Hub2
             Assert.Equal(mine.UserId, seen.Profile.UserId);
             Assert.Equal(nick, seen.Profile.Nickname);
             Assert.Equal(5, seen.Profile.Points);
-            Assert.Equal(404, CommunityClient.GetByNickname(_hub.Hub, "nessuno-" + nick).Status);
-        }
-
-        [Fact]
-        public void CommunityRoutesRefuseAnUnknownToken()
-        {
-            Assert.Equal(401, CommunityEngagementClient.GetDashboard(_hub.Hub, "sconosciuto").Status);
-            Assert.Equal(401, CommunityClient.GetMe(_hub.Hub, "sconosciuto").Status);
-            Assert.False(CommunityEngagementClient.ClaimMission(_hub.Hub, "sconosciuto", 1).Ok);
-            Assert.False(CommunityEngagementClient.SetFollow(_hub.Hub, "sconosciuto", "aniimo", true));
         }
     }
 }

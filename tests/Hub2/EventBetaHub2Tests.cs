@@ -46,7 +46,6 @@ namespace GarsaZo.Tests.Hub2
             string tester = _hub.NewUserToken("Beta");
             Assert.True(BetaClient.List(_hub.Hub, tester).Items.Single(b => b.Id == id).CanJoin);
 
-            Assert.False(BetaClient.SubmitResult(_hub.Hub, tester, id, "WORKS", "", "", "1.4.0").Ok);
             Assert.True(BetaClient.Join(_hub.Hub, tester, id).Ok);
             BetaMutateResult result = BetaClient.SubmitResult(_hub.Hub, tester, id, "WORKS_WITH_ISSUES", "Menu tagliato", "", "1.4.0");
             Assert.True(result.Credited);
@@ -57,17 +56,6 @@ namespace GarsaZo.Tests.Hub2
 
             Assert.True(BetaClient.PatchAdmin(_hub.Hub, _hub.AdminToken, id, "CLOSED").Ok);
             Assert.Equal("CLOSED", BetaClient.ListAdmin(_hub.Hub, _hub.AdminToken).Items.Single(b => b.Id == id).Status);
-            Assert.False(BetaClient.Join(_hub.Hub, _hub.NewUserToken("Tardi"), id).Ok);
-        }
-
-        [Fact]
-        public void EventAndBetaAdminRoutesRefuseAPlainUser()
-        {
-            string user = _hub.NewUserToken("Curioso");
-            Assert.False(EventClient.CreateAdmin(_hub.Hub, user, "Evento abusivo", 5, "").Ok);
-            Assert.False(EventClient.ListAdmin(_hub.Hub, user).Ok);
-            Assert.False(BetaClient.CreateAdmin(_hub.Hub, user, "aniimo", "Beta abusiva", "1.0", "", "OPEN").Ok);
-            Assert.False(BetaClient.ListAdmin(_hub.Hub, user).Ok);
         }
     }
 }

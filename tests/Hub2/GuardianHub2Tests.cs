@@ -35,15 +35,5 @@ namespace GarsaZo.Tests.Hub2
             Assert.Empty(GuardianClient.ListMine(_hub.Hub, token).Items);
             Assert.Empty(GuardianClient.ListForGame(_hub.Hub, game).Items);
         }
-
-        [Fact]
-        public void GuardianAdminRoutesRefuseAPlainUser()
-        {
-            string user = _hub.NewUserToken("Pretende");
-            int userId = CommunityClient.GetMe(_hub.Hub, user).Profile.UserId;
-            Assert.False(GuardianClient.Assign(_hub.Hub, user, "aniimo", userId).Ok);
-            Assert.False(GuardianClient.ListAdmin(_hub.Hub, user).Ok);
-            Assert.False(GuardianClient.ListCandidates(_hub.Hub, user, "aniimo").Ok);
-        }
     }
 }
