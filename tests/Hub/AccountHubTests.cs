@@ -1,5 +1,6 @@
 using System.Linq;
 using GarsaZo.Core.Http;
+using GarsaZo.Core.IO;
 using Xunit;
 
 namespace GarsaZo.Tests.Hub
@@ -19,7 +20,7 @@ namespace GarsaZo.Tests.Hub
         public void RegisterLoginAndBadLogin()
         {
             string email = _hub.NewEmail();
-            string nick = _hub.NewNickname("Giulia");
+            string nick = _hub.NewNickname("Giulia}");
             AuthResult reg = AuthClient.Register(_hub.Hub, email, HubFixture.Password, nick);
             Assert.True(reg.Ok, reg.Error);
             Assert.False(reg.IsAdmin);
@@ -28,6 +29,12 @@ namespace GarsaZo.Tests.Hub
             AuthResult login = AuthClient.Login(_hub.Hub, email, HubFixture.Password);
             Assert.True(login.Ok, login.Error);
             Assert.NotEqual(reg.Token, login.Token);
+            // The session kept in the config reads back whole, also after it is written again.
+            AuthClient.SaveSession(LauncherPaths.ConfigFile, reg);
+            AuthClient.SaveSession(LauncherPaths.ConfigFile, login);
+            AccountSession saved = ConfigSessionStore.ReadSession(LauncherPaths.ConfigFile);
+            Assert.Equal(nick, saved.Nickname);
+            Assert.Equal(login.Token, saved.Token);
 
             AuthResult bad = AuthClient.Login(_hub.Hub, email, "Sbagliata99");
             Assert.False(bad.Ok);

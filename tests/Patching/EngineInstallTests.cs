@@ -30,7 +30,8 @@ namespace GarsaZo.Tests.Patching
         [Fact]
         public void CopiaPayloadIsTheDefaultAndUninstallPutsTheGameBack()
         {
-            string root = GameKit.NewDir("copia");
+            // Brackets and braces in the folder name are kept in the install state and in the config.
+            string root = GameKit.NewDir("copia [GOTY] {IT}");
             GameKit.Put(root, "Gioco.exe", "exe", "Data/testi.txt", "english");
             Dictionary<string, string> before = GameKit.Snapshot(root);
             GameKit.Package(_hub, "copia-it.zip", "payload/Data/testi.txt", "italiano", "payload/Data/nuovo.txt", "aggiunto");
@@ -105,6 +106,8 @@ namespace GarsaZo.Tests.Patching
                     motore = new { tipo = "farever_slot", file = "export_it.xml", header_size = 64, data_ofs = 16, slot_size = 32 } } } });
 
             GameKit.InstallAsTheLauncher(game, root);
+            // A second install (a patch update) first puts the game's own bytes back.
+            GameKit.InstallAsTheLauncher(game, root);
 
             byte[] now = File.ReadAllBytes(Path.Combine(root, "res.pak"));
             Assert.Equal(xml + new string('\n', 32 - xml.Length), Encoding.ASCII.GetString(now, 80, 32));
@@ -114,7 +117,7 @@ namespace GarsaZo.Tests.Patching
             GameKit.AssertInstalledAndActive(game, root, "farever_slot");
 
             GameKit.UninstallAsTheLauncher(game);
-            Assert.Equal(Encoding.ASCII.GetString(slot), Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(root, "res.pak")), 80, 32));
+            Assert.Equal(pak, File.ReadAllBytes(Path.Combine(root, "res.pak")));
             Assert.False(File.Exists(Path.Combine(root, "res", "lang", "export_it.xml")));
         }
 
@@ -167,6 +170,35 @@ namespace GarsaZo.Tests.Patching
             GameKit.AssertInstalledAndActive(game, root, "copia_payload");
 
             GameKit.UninstallAsTheLauncher(game);
+            Assert.Equal(GameKit.Snapshot(GameKit.AniimoFolder()), GameKit.Snapshot(root));
+        }
+
+        [Fact]
+        public void AniimoCoreFilesMissingFromTheOfficialBackupComeBackFromTheInstallBackup()
+        {
+            string root = GameKit.AniimoFolder();
+            GameKit.AniimoPackage(_hub, "aniimo-it.zip", "aniimo_it_patch/backups/1.0.5/LuaScripts.xdf", "xdf ufficiale");
+            CatalogGame game = GameKit.Publish(_hub, GameKit.AniimoGame("aniimo", "aniimo-it.zip"));
+
+            GameKit.InstallAsTheLauncher(game, root);
+            GameKit.UninstallAsTheLauncher(game);
+
+            Assert.Equal(GameKit.Snapshot(GameKit.AniimoFolder()), GameKit.Snapshot(root));
+        }
+
+        [Fact]
+        public void AniimoOfficialRestoreTakesNoOtherBuildsBackups()
+        {
+            // Build 1.0.5's backup folder has no Lua files; build 1.0.15's backups are not this game's.
+            string root = GameKit.AniimoFolder();
+            GameKit.AniimoPackage(_hub, "aniimo-it.zip", "aniimo_it_patch/backups/1.0.5/leggimi.txt", "vuoto",
+                "aniimo_it_patch/backups/1.0.15/LuaScripts.xdf", "xdf 1.0.15",
+                "aniimo_it_patch/backups/1.0.15/LuaScripts.xdt", "xdt 1.0.15");
+            CatalogGame game = GameKit.Publish(_hub, GameKit.AniimoGame("aniimo", "aniimo-it.zip"));
+
+            GameKit.InstallAsTheLauncher(game, root);
+            GameKit.UninstallAsTheLauncher(game);
+
             Assert.Equal(GameKit.Snapshot(GameKit.AniimoFolder()), GameKit.Snapshot(root));
         }
 
@@ -288,17 +320,23 @@ namespace GarsaZo.Tests.Patching
             return root;
         }
 
-        /// <summary>The Aniimo package: the Italian base Lua set, the version marker and the official 1.0.5 backups.</summary>
-        public static void AniimoPackage(HubFixture hub, string name)
+        /// <summary>
+        /// The Aniimo package: the Italian base Lua set, the version marker and the backup entries
+        /// given (by default the official 1.0.5 backups).
+        /// </summary>
+        public static void AniimoPackage(HubFixture hub, string name, params string[] backups)
         {
-            Package(hub, name,
+            if (backups.Length == 0)
+                backups = new[] { "aniimo_it_patch/backups/1.0.5/LuaScripts.xdf", "xdf ufficiale",
+                    "aniimo_it_patch/backups/1.0.5/LuaScripts.xdt", "xdt ufficiale",
+                    "aniimo_it_patch/backups/1.0.5/LuaCacheVer.txt", "1,13,ufficiale" };
+            List<string> entries = new List<string> {
                 "payload/Aniimo_Data/cvs/res/lua/LuaScripts.xdf", "xdf italiano",
                 "payload/Aniimo_Data/cvs/res/lua/LuaScripts.xdt", "xdt italiano",
                 "payload/Aniimo_Data/cvs/res/lua/LuaCacheVer.txt", "1,13,italiano",
-                "version.json", "{\"versione\":\"1.2.0\"}",
-                "aniimo_it_patch/backups/1.0.5/LuaScripts.xdf", "xdf ufficiale",
-                "aniimo_it_patch/backups/1.0.5/LuaScripts.xdt", "xdt ufficiale",
-                "aniimo_it_patch/backups/1.0.5/LuaCacheVer.txt", "1,13,ufficiale");
+                "version.json", "{\"versione\":\"1.2.0\"}" };
+            entries.AddRange(backups);
+            Package(hub, name, entries.ToArray());
         }
 
         public static object AniimoGame(string id, string url)

@@ -29,8 +29,9 @@ namespace GarsaZo.Core.Catalog {
                 string ed = "";
                 int from = m.Index;
                 // "edizione" is searched only within 800 characters from the match start, and
-                // stays "" if it is not found there.
-                int to = Math.Min(json.Length, from + 800);
+                // before the next game's match, and stays "" if it is not found there.
+                Match next = m.NextMatch();
+                int to = Math.Min(next.Success ? next.Index : json.Length, from + 800);
                 Match ed2 = Regex.Match(json.Substring(from, to - from),
                     "\"edizione\"\\s*:\\s*\"((?:\\\\.|[^\"\\\\])*)\"", RegexOptions.IgnoreCase);
                 if (ed2.Success) ed = Unescape(ed2.Groups[1].Value);

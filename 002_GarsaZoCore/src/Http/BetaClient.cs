@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace GarsaZo.Core.Http
@@ -362,10 +363,12 @@ namespace GarsaZo.Core.Http
                 s = "";
             }
 
-            // Quotes and backslashes are escaped, carriage returns are dropped and line feeds
-            // become the \n escape. For example, a\r\nb is sent as "a\nb". Backslashes are handled
-            // first so the escapes added afterwards are not doubled.
-            return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "").Replace("\n", "\\n") + "\"";
+            // Quotes and backslashes are escaped, carriage returns are dropped, line feeds become
+            // the \n escape and other control characters a \u escape. For example, a\r\nb is sent
+            // as "a\nb" and a tab as \u0009. Backslashes are handled first so the escapes added
+            // afterwards are not doubled.
+            return "\"" + Regex.Replace(s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "").Replace("\n", "\\n"),
+                "[\\x00-\\x1f]", c => "\\u" + ((int)c.Value[0]).ToString("x4")) + "\"";
         }
 
         static string Str(Dictionary<string, object> d, string key)

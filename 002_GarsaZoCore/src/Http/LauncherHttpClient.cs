@@ -119,8 +119,8 @@ namespace GarsaZo.Core.Http
 
         /// <summary>
         /// Finds the first "error" key (case-insensitive) and returns the following quoted text
-        /// without unescaping: {"error":"a\"b"} yields a\"b. Returns "" when no quote follows the
-        /// colon or the quote is never closed.
+        /// without unescaping: {"error":"a\"b"} yields a\"b. Returns "" when the value after the
+        /// colon is not a quoted string (null or a number, say) or the quote is never closed.
         /// </summary>
         public static string TryExtractJsonError(string text)
         {
@@ -129,8 +129,9 @@ namespace GarsaZo.Core.Http
             if (i < 0) return "";
             int colon = text.IndexOf(':', i);
             if (colon < 0) return "";
-            int q1 = text.IndexOf('"', colon + 1);
-            if (q1 < 0) return "";
+            int q1 = colon + 1;
+            while (q1 < text.Length && char.IsWhiteSpace(text[q1])) q1++;
+            if (q1 >= text.Length || text[q1] != '"') return "";
             int q2 = q1 + 1;
             while (q2 < text.Length)
             {

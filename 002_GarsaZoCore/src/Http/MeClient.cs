@@ -84,9 +84,10 @@ namespace GarsaZo.Core.Http
                 res.Error = string.IsNullOrEmpty(r.Error) ? "Non riesco a leggere il profilo." : r.Error;
                 return res;
             }
-            // The returned object comes from ParseProfile, so the HTTP status is not carried over
-            // on success.
-            return ParseProfile(r.BodyText);
+            // The returned object comes from ParseProfile and carries the HTTP status too.
+            MeProfileResult profilo = ParseProfile(r.BodyText);
+            profilo.Status = r.Status;
+            return profilo;
         }
 
         /// <summary>

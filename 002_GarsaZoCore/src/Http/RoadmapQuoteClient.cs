@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace GarsaZo.Core.Http {
@@ -65,8 +66,10 @@ namespace GarsaZo.Core.Http {
         private static string JsonString(string s) {
             if (s == null) s = "";
             // Backslashes are escaped before quotes, so the backslashes added for quotes are not
-            // doubled again. For example, a"b\ becomes "a\"b\\".
-            return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            // doubled again, and control characters such as line breaks become \u escapes. For
+            // example, a"b\ becomes "a\"b\\" and a line feed \u000a.
+            return "\"" + Regex.Replace(s.Replace("\\", "\\\\").Replace("\"", "\\\""),
+                "[\\x00-\\x1f]", c => "\\u" + ((int)c.Value[0]).ToString("x4")) + "\"";
         }
 
         /// <summary>

@@ -19,9 +19,9 @@ namespace GarsaZo.Core.IO
         {
             if (string.IsNullOrEmpty(configPath) || string.IsNullOrEmpty(giocoId) || !File.Exists(configPath)) return null;
             string json = File.ReadAllText(configPath, Encoding.UTF8);
-            // The section body runs up to the first closing brace, so "percorsi" must hold only
-            // flat string pairs.
-            Match sec = Regex.Match(json, "\"percorsi\"\\s*:\\s*\\{([^}]*)\\}", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            // The section body runs up to the first closing brace outside a quoted string, so
+            // "percorsi" must hold only flat string pairs.
+            Match sec = Regex.Match(json, "\"percorsi\"\\s*:\\s*\\{((?:\"(?:\\\\.|[^\"\\\\])*\"|[^}\"])*)\\}", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!sec.Success) return null;
             // Backslash-escaped characters are accepted inside the value, so an escaped quote in a
             // path does not end the match.
@@ -53,7 +53,7 @@ namespace GarsaZo.Core.IO
             if (string.IsNullOrWhiteSpace(json))
                 json = "{\r\n  " + percorsiBlock + "\r\n}\r\n";
             else if (Regex.IsMatch(json, "\"percorsi\"\\s*:", RegexOptions.IgnoreCase))
-                json = Regex.Replace(json, "\"percorsi\"\\s*:\\s*\\{[^}]*\\}", percorsiBlock, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                json = Regex.Replace(json, "\"percorsi\"\\s*:\\s*\\{(?:\"(?:\\\\.|[^\"\\\\])*\"|[^}\"])*\\}", percorsiBlock, RegexOptions.IgnoreCase | RegexOptions.Singleline);
             else
             {
                 int lastBrace = json.LastIndexOf('}');
@@ -72,7 +72,7 @@ namespace GarsaZo.Core.IO
             // wins.
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (string.IsNullOrEmpty(configJson)) return result;
-            Match sec = Regex.Match(configJson, "\"percorsi\"\\s*:\\s*\\{([^}]*)\\}", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            Match sec = Regex.Match(configJson, "\"percorsi\"\\s*:\\s*\\{((?:\"(?:\\\\.|[^\"\\\\])*\"|[^}\"])*)\\}", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!sec.Success) return result;
             foreach (Match m in Regex.Matches(sec.Groups[1].Value, "\"([^\"]+)\"\\s*:\\s*\"((?:\\\\.|[^\"\\\\])*)\""))
                 result[m.Groups[1].Value] = Unescape(m.Groups[2].Value);

@@ -46,9 +46,9 @@ namespace GarsaZo.Core.IO
         {
             var s = new AccountSession();
             if (string.IsNullOrEmpty(configJson)) return s;
-            // Like "percorsi", the section body ends at the first closing brace, so it must stay a
-            // flat object.
-            Match sec = Regex.Match(configJson, "\"sessione\"\\s*:\\s*\\{([^}]*)\\}", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            // Like "percorsi", the section body ends at the first closing brace outside a quoted
+            // string, so it must stay a flat object.
+            Match sec = Regex.Match(configJson, "\"sessione\"\\s*:\\s*\\{((?:\"(?:\\\\.|[^\"\\\\])*\"|[^}\"])*)\\}", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!sec.Success) return s;
             string body = sec.Groups[1].Value;
             s.Token = ExtractString(body, "token");
@@ -82,7 +82,7 @@ namespace GarsaZo.Core.IO
             if (string.IsNullOrWhiteSpace(json))
                 json = "{\r\n  \"percorsi\": {},\r\n  " + block + "\r\n}\r\n";
             else if (Regex.IsMatch(json, "\"sessione\"\\s*:", RegexOptions.IgnoreCase))
-                json = Regex.Replace(json, "\"sessione\"\\s*:\\s*\\{[^}]*\\}", block, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                json = Regex.Replace(json, "\"sessione\"\\s*:\\s*\\{(?:\"(?:\\\\.|[^\"\\\\])*\"|[^}\"])*\\}", block, RegexOptions.IgnoreCase | RegexOptions.Singleline);
             else
             {
                 int lastBrace = json.LastIndexOf('}');
@@ -104,8 +104,9 @@ namespace GarsaZo.Core.IO
         private static string Unescape(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            // Undoes the escapes JsonStr writes: quotes, backslashes, line breaks and tabs.
-            return s.Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\t", "\t");
+            // Undoes the escapes JsonStr writes, in one pass so that an escaped backslash before
+            // n, r or t stays a backslash: quotes, backslashes, line breaks and tabs.
+            return Regex.Replace(s, "\\\\([\"\\\\nrt])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
         }
 
         private static string JsonStr(string s)

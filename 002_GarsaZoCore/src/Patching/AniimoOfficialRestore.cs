@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using GarsaZo.Core.IO;
 
 namespace GarsaZo.Core.Patching
@@ -115,10 +116,10 @@ namespace GarsaZo.Core.Patching
                             continue;
                         if (!File.Exists(pr.Backup)) continue;
                         string rel = pr.Relativo ?? "";
-                        // When an official backup was found, the core files have already been
-                        // restored from it, so their install-time backups are not copied over
-                        // them.
-                        if (bk != null && LooksOfficialCore(rel)) continue;
+                        // When an official backup was found, the core files it holds have
+                        // already been restored from it, so their install-time backups are not
+                        // copied over them.
+                        if (bk != null && LooksOfficialCore(rel) && OfficialHolds(bk, rel)) continue;
                         try
                         {
                             FileRetry.CopyWithRetry(pr.Backup, pr.Percorso, 8);
@@ -181,6 +182,17 @@ namespace GarsaZo.Core.Patching
                 || rel.IndexOf("LuaScripts.xdt", StringComparison.OrdinalIgnoreCase) >= 0
                 || rel.IndexOf("LuaCacheVer.txt", StringComparison.OrdinalIgnoreCase) >= 0
                 || rel.IndexOf("resources.assets", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>
+        /// True when the official backup holds the core file rel names: resources in ResourcesDir,
+        /// the Lua files in LuaDir.
+        /// </summary>
+        private static bool OfficialHolds(BackupLoc bk, string rel)
+        {
+            string name = rel.Substring(rel.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+            string dir = name.StartsWith("resources.assets", StringComparison.OrdinalIgnoreCase) ? bk.ResourcesDir : bk.LuaDir;
+            return !string.IsNullOrEmpty(dir) && File.Exists(Path.Combine(dir, name));
         }
 
         /// <summary>
@@ -274,11 +286,13 @@ namespace GarsaZo.Core.Patching
                     ? versioneGioco.Substring(4)
                     : versioneGioco;
 
+                // The short version, with or without "1.0.", counts only where no other digit
+                // or dot touches it, so "1.0.15" or "2.5" is not taken for "1.0.5".
                 foreach (string dir in Directory.GetDirectories(backups))
                 {
                     string name = Path.GetFileName(dir) ?? "";
                     if (string.Equals(name, versioneGioco, StringComparison.OrdinalIgnoreCase) ||
-                        name.IndexOf(needleShort, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                        Regex.IsMatch(name, "(?<![\\d.])(1\\.0\\.)?" + Regex.Escape(needleShort) + "(?![\\d.])") ||
                         string.Equals(name, "1.0." + needleShort, StringComparison.OrdinalIgnoreCase))
                         candidates.Add(dir);
                 }

@@ -115,7 +115,8 @@ namespace GarsaZo.Core.Patching
 
         /// <summary>
         /// Writes the backup back at the same offset, and the backup's length sets how many bytes
-        /// are restored. res.pak is left alone when either file is missing.
+        /// are restored. The header entry that Install renamed to export_it.xml gets its
+        /// export_de.xml name back. res.pak is left alone when either file is missing.
         /// </summary>
         public static UninstallCounts Uninstall(string radice, string statoDir, long headerSize, long dataOfs)
         {
@@ -127,6 +128,15 @@ namespace GarsaZo.Core.Patching
                 byte[] slot = File.ReadAllBytes(backup);
                 using (FileStream fs = File.Open(pak, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                 {
+                    byte[] header = new byte[headerSize];
+                    int letti = fs.Read(header, 0, header.Length);
+                    int pos = Encoding.GetEncoding("ISO-8859-1").GetString(header, 0, letti).IndexOf("\rexport_it.xml", StringComparison.Ordinal);
+                    if (pos >= 0)
+                    {
+                        byte[] vecchio = Encoding.ASCII.GetBytes("export_de.xml");
+                        fs.Position = pos + 1;
+                        fs.Write(vecchio, 0, vecchio.Length);
+                    }
                     fs.Position = headerSize + dataOfs;
                     fs.Write(slot, 0, slot.Length);
                 }

@@ -176,15 +176,15 @@ namespace GarsaZo.Core.Patching
         private static PatchFileRecord[] ReadRecords(string raw, string arrayKey)
         {
             if (string.IsNullOrEmpty(raw) || string.IsNullOrEmpty(arrayKey)) return new PatchFileRecord[0];
-            // Takes the text up to the first ']' after the key. Each record is then the text
-            // between one '{' and the next '}', which relies on the flat records WriteRecords
-            // emits.
-            Match m = Regex.Match(raw, "\"" + arrayKey + "\"\\s*:\\s*\\[(.*?)\\]",
+            // Takes the text up to the first ']' after the key that is not inside a quoted string.
+            // Each record is then the text between one '{' and the next '}' outside a string,
+            // which relies on the flat records WriteRecords emits.
+            Match m = Regex.Match(raw, "\"" + arrayKey + "\"\\s*:\\s*\\[((?:\"(?:\\\\.|[^\"\\\\])*\"|[^\"\\]])*)\\]",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!m.Success) return new PatchFileRecord[0];
             string body = m.Groups[1].Value;
             List<PatchFileRecord> list = new List<PatchFileRecord>();
-            foreach (Match item in Regex.Matches(body, @"\{([^}]*)\}"))
+            foreach (Match item in Regex.Matches(body, @"\{((?:""(?:\\.|[^""\\])*""|[^}""])*)\}"))
             {
                 string one = item.Groups[1].Value;
                 string p = Str("{" + one + "}", "percorso");
