@@ -153,6 +153,9 @@ namespace GarsaZo.App
                 // on the UI thread.
                 win.Dispatcher.BeginInvoke((Action)(() =>
                 {
+                    // A reply for a session that was ended or replaced meanwhile, e.g. by logout,
+                    // is dropped.
+                    if (ConfigSessionStore.ReadSession(LauncherPaths.ConfigFile).Token != token) return;
                     // A 401 means the hub rejected the token: the local session is dropped and the
                     // tab falls back to the guest view.
                     if (r.Status == 401)

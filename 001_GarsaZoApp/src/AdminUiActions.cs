@@ -307,6 +307,9 @@ namespace GarsaZo.App
                 byte[] shot = hasShot ? ReportsClient.GetScreenshot(hub, token, id, admin) : null;
                 win.Dispatcher.BeginInvoke(new Action(() =>
                 {
+                    // A reply for a ticket that is no longer open, after back or another ticket,
+                    // is dropped.
+                    if (_sel == null || _sel.Id != id) return;
                     if (!r.Ok)
                     {
                         if (esito != null) esito.Text = r.Error ?? "Non riesco ad aprire la segnalazione.";
@@ -503,7 +506,8 @@ namespace GarsaZo.App
             string hub = AccountUiActions.GetHub();
             string token = session.Token;
             // Ticket id, edit id and role are copied now because _sel and _editMsgId can change
-            // while the request runs. The callback uses only the copies.
+            // while the request runs. The request uses only the copies, and the callback drops a
+            // reply for a ticket that is no longer open.
             int rid = _sel.Id;
             int editId = _editMsgId;
             bool admin = session.Admin;
@@ -524,6 +528,8 @@ namespace GarsaZo.App
                         AccountUiActions.Sync(win);
                         return;
                     }
+                    // A reply for a ticket that is no longer open is not drawn over the one shown.
+                    if (_sel == null || _sel.Id != rid) return;
                     if (!r.Ok) { if (esito != null) esito.Text = r.Error ?? "Risposta non inviata."; return; }
                     // Edit mode ends only on success, so after a failure "Salva modifica" retries
                     // the same message.
@@ -930,6 +936,9 @@ namespace GarsaZo.App
                 ReportMutateResult r = ReportsClient.SetStatus(hub, token, id, status);
                 win.Dispatcher.BeginInvoke(new Action(() =>
                 {
+                    // When the ticket is no longer open, after back or another ticket, only the
+                    // list is reloaded after a change.
+                    if (_sel == null || _sel.Id != id) { if (r.Ok) CaricaAsync(win); return; }
                     if (!r.Ok)
                     {
                         if (esito2 != null) esito2.Text = r.Error ?? "Aggiornamento non riuscito.";

@@ -250,12 +250,16 @@ namespace GarsaZo.App
                 string token = ConfigSessionStore.ReadSession(LauncherPaths.ConfigFile).Token;
                 Task.Run(() =>
                 {
-                    // The result of PatchAdmin is not inspected. The list is reloaded whether or
-                    // not the change succeeded.
-                    EventClient.PatchAdmin(hub, token, id, status);
+                    var r = EventClient.PatchAdmin(hub, token, id, status);
                     // The reload goes through the Dispatcher because CaricaAdminAsync writes to a
-                    // TextBlock.
-                    win.Dispatcher.BeginInvoke(new Action(() => CaricaAdminAsync(win)));
+                    // TextBlock. On failure the error is shown instead and the list is left as
+                    // drawn.
+                    win.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        var esito = win.FindName("AdminEventEsito") as TextBlock;
+                        if (!r.Ok) { if (esito != null) esito.Text = r.Error ?? "Errore."; return; }
+                        CaricaAdminAsync(win);
+                    }));
                 });
             };
             return b;

@@ -269,7 +269,8 @@ namespace GarsaZo.App
 
         private static void CaricaStringheAsync(Window win)
         {
-            // A load requested while another is running is dropped without notice, not queued.
+            // A load requested while another is running is dropped here, not queued. The running
+            // load starts it on completion when the game or tab changed meanwhile.
             if (string.IsNullOrEmpty(_gameId) || _busy) return;
             _busy = true;
             SetBusy(win, true);
@@ -287,6 +288,14 @@ namespace GarsaZo.App
                 {
                     _busy = false;
                     SetBusy(win, false);
+                    // Strings for a game or tab no longer shown are not drawn. The load dropped
+                    // meanwhile runs now for what is shown.
+                    if (_vistaPatch || !string.Equals(gid, _gameId, StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (esito != null) esito.Text = "";
+                        if (_vistaPatch) CaricaPatchAsync(win, true); else CaricaStringheAsync(win);
+                        return;
+                    }
                     DisegnaStringhe(win, r);
                 }));
             });
@@ -352,6 +361,14 @@ namespace GarsaZo.App
                 {
                     _busy = false;
                     SetBusy(win, false);
+                    // A package for a game or tab no longer shown is not drawn. The load dropped
+                    // meanwhile runs now for what is shown.
+                    if (!_vistaPatch || !string.Equals(gid, _gameId, StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (esito != null) esito.Text = "";
+                        if (_vistaPatch) CaricaPatchAsync(win, true); else CaricaStringheAsync(win);
+                        return;
+                    }
                     // On failure the package is marked not ready and the retry button is shown.
                     if (!r.Ok)
                     {
@@ -626,7 +643,8 @@ namespace GarsaZo.App
             System.Threading.Tasks.Task.Run(delegate
             {
                 LabProposalsResult r = LabClient.ListProposals(hub, sid, token);
-                win.Dispatcher.BeginInvoke(new Action(delegate { DisegnaProposte(win, r); }));
+                // Proposals are drawn only while this string is still the one open.
+                win.Dispatcher.BeginInvoke(new Action(delegate { if (_sel == item) DisegnaProposte(win, r); }));
             });
         }
 

@@ -137,7 +137,7 @@ namespace GarsaZo.App
                 // window's dispatcher.
                 win.Dispatcher.BeginInvoke(new Action(delegate ()
                 {
-                    CatalogGame gAttuale = game;
+                    CatalogGame gAttuale = _getGame != null ? _getGame() : null;
                     SyncBrokenButton(win, gAttuale);
                 }));
             });
@@ -200,12 +200,8 @@ namespace GarsaZo.App
 
         private static void ImpostaImg(Window win, byte[] bytes, string name)
         {
-            _img = bytes;
-            _imgName = name ?? "schermata.png";
-
             var ants = win.FindName("SegnalaAnteprima") as Image;
             var vuoto = win.FindName("SegnalaVuoto") as FrameworkElement;
-            if (vuoto != null) vuoto.Visibility = Visibility.Collapsed;
 
             if (ants != null)
             {
@@ -222,6 +218,10 @@ namespace GarsaZo.App
                 }
                 ants.Source = bi;
             }
+            // Kept only once the bytes decode, so a file that is not an image is never attached.
+            _img = bytes;
+            _imgName = name ?? "schermata.png";
+            if (vuoto != null) vuoto.Visibility = Visibility.Collapsed;
             SetEsito(win, "");
         }
 
