@@ -361,7 +361,7 @@ namespace GarsaZo.App
 
             var btn = win.FindName("BtnTraduzioneRotta") as Button;
             // The button is not re-enabled directly; SyncBrokenButton sets its state on every
-            // reply.
+            // reply, for the game shown by then.
             if (btn != null) btn.IsEnabled = false;
 
             string hub = AccountUiActions.GetHub();
@@ -383,7 +383,7 @@ namespace GarsaZo.App
                     {
                         AuthClient.ClearSession(LauncherPaths.ConfigFile);
                         AccountUiActions.Sync(win);
-                        SyncBrokenButton(win, game);
+                        SyncBrokenButton(win, _getGame());
                         ChiediAccount(win);
                         return;
                     }
@@ -394,7 +394,7 @@ namespace GarsaZo.App
                         // Marking before the re-sync is what makes the button show the
                         // already-sent state.
                         BrokenAlertLocalStore.MarkSent(LauncherPaths.ConfigFile, gid, ver);
-                        SyncBrokenButton(win, game);
+                        SyncBrokenButton(win, _getGame());
                         AppDialog.Show(win,
                             !r.Ok ? (r.Error ?? "Hai gia' segnalato questa versione.") : "Avviso inviato. Grazie.",
                             "Project ItaPatch",
@@ -402,7 +402,7 @@ namespace GarsaZo.App
                         AdminUiActions.RefreshBadge(win);
                         return;
                     }
-                    SyncBrokenButton(win, game);
+                    SyncBrokenButton(win, _getGame());
                     AppDialog.Show(win, r.Error ?? "L'avviso non e' partito.", "Project ItaPatch",
                         MessageBoxButton.OK, MessageBoxImage.Warning);
                 }));
