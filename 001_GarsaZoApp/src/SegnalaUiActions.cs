@@ -137,7 +137,7 @@ namespace GarsaZo.App
                 // window's dispatcher.
                 win.Dispatcher.BeginInvoke(new Action(delegate ()
                 {
-                    CatalogGame gAttuale = game;
+                    CatalogGame gAttuale = _getGame != null ? _getGame() : null;
                     SyncBrokenButton(win, gAttuale);
                 }));
             });
@@ -200,12 +200,8 @@ namespace GarsaZo.App
 
         private static void ImpostaImg(Window win, byte[] bytes, string name)
         {
-            _img = bytes;
-            _imgName = name ?? "schermata.png";
-
             var ants = win.FindName("SegnalaAnteprima") as Image;
             var vuoto = win.FindName("SegnalaVuoto") as FrameworkElement;
-            if (vuoto != null) vuoto.Visibility = Visibility.Collapsed;
 
             if (ants != null)
             {
@@ -222,6 +218,10 @@ namespace GarsaZo.App
                 }
                 ants.Source = bi;
             }
+            // Kept only once the bytes decode, so a file that is not an image is never attached.
+            _img = bytes;
+            _imgName = name ?? "schermata.png";
+            if (vuoto != null) vuoto.Visibility = Visibility.Collapsed;
             SetEsito(win, "");
         }
 
@@ -361,7 +361,7 @@ namespace GarsaZo.App
 
             var btn = win.FindName("BtnTraduzioneRotta") as Button;
             // The button is not re-enabled directly; SyncBrokenButton sets its state on every
-            // reply.
+            // reply, for the game shown by then.
             if (btn != null) btn.IsEnabled = false;
 
             string hub = AccountUiActions.GetHub();
@@ -383,7 +383,7 @@ namespace GarsaZo.App
                     {
                         AuthClient.ClearSession(LauncherPaths.ConfigFile);
                         AccountUiActions.Sync(win);
-                        SyncBrokenButton(win, game);
+                        SyncBrokenButton(win, _getGame());
                         ChiediAccount(win);
                         return;
                     }
@@ -394,7 +394,7 @@ namespace GarsaZo.App
                         // Marking before the re-sync is what makes the button show the
                         // already-sent state.
                         BrokenAlertLocalStore.MarkSent(LauncherPaths.ConfigFile, gid, ver);
-                        SyncBrokenButton(win, game);
+                        SyncBrokenButton(win, _getGame());
                         AppDialog.Show(win,
                             !r.Ok ? (r.Error ?? "Hai gia' segnalato questa versione.") : "Avviso inviato. Grazie.",
                             "Project ItaPatch",
@@ -402,7 +402,7 @@ namespace GarsaZo.App
                         AdminUiActions.RefreshBadge(win);
                         return;
                     }
-                    SyncBrokenButton(win, game);
+                    SyncBrokenButton(win, _getGame());
                     AppDialog.Show(win, r.Error ?? "L'avviso non e' partito.", "Project ItaPatch",
                         MessageBoxButton.OK, MessageBoxImage.Warning);
                 }));
