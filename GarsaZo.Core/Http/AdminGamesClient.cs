@@ -44,7 +44,7 @@ namespace GarsaZo.Core.Http
             }
 
             string url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminGames);
-            ApiJsonResult api = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            ApiJsonResult api = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!api.Ok)
             {
                 r.Error = string.IsNullOrEmpty(api.Error) ? "Visibilita' non raggiungibile." : api.Error;
@@ -77,7 +77,7 @@ namespace GarsaZo.Core.Http
 
             string url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminGame(gameId));
             string body = "{\"pubblico\":" + (pubblico ? "true" : "false") + "}";
-            ApiJsonResult api = LauncherHttpClient.SendJson("PATCH", url, body, token, 25);
+            ApiJsonResult api = LauncherHttpClient.SendJson("PATCH", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = api.Status;
             r.Ok = api.Ok;
             if (!api.Ok)

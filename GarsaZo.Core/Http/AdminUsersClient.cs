@@ -48,7 +48,7 @@ namespace GarsaZo.Core.Http
             }
 
             string url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminUsers);
-            ApiJsonResult api = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            ApiJsonResult api = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!api.Ok)
             {
                 r.Error = string.IsNullOrEmpty(api.Error) ? "Utenti non raggiungibili." : api.Error;
@@ -73,7 +73,7 @@ namespace GarsaZo.Core.Http
 
             string url = LauncherHttpClient.CombineUrl(hubBase,
                 ApiPaths.AdminUsers + "/" + userId.ToString());
-            ApiJsonResult api = LauncherHttpClient.SendJson("DELETE", url, null, token, 25);
+            ApiJsonResult api = LauncherHttpClient.SendJson("DELETE", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = api.Status;
             r.Ok = api.Ok;
             // Error is null on success, and a default message is used when the response carries

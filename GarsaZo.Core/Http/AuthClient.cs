@@ -41,7 +41,7 @@ namespace GarsaZo.Core.Http
             }
 
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AuthLogout);
-            LauncherHttpClient.SendJson("POST", url, "{}", token, timeoutSec: 25);
+            LauncherHttpClient.SendJson("POST", url, "{}", token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
         }
 
         public static AuthResult ForgotPassword(string hubBase, string email)
@@ -55,7 +55,7 @@ namespace GarsaZo.Core.Http
 
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AuthPasswordForgot);
             var body = "{\"email\":" + JsonStr(email.Trim().ToLowerInvariant()) + "}";
-            var r = LauncherHttpClient.SendJson("POST", url, body, null, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("POST", url, body, null, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             result.Ok = r.Ok;
             result.Error = r.Ok ? null : (string.IsNullOrEmpty(r.Error) ? "Richiesta non riuscita." : r.Error);
             return result;
@@ -111,7 +111,7 @@ namespace GarsaZo.Core.Http
 
             sb.Append("}");
 
-            var r = LauncherHttpClient.SendJson("POST", url, sb.ToString(), null, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("POST", url, sb.ToString(), null, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             if (!r.Ok)
             {
                 result.Error = string.IsNullOrEmpty(r.Error) ? "Accesso non riuscito." : r.Error;

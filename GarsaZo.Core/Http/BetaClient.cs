@@ -64,7 +64,7 @@ namespace GarsaZo.Core.Http
             // Items is never null, even on failure, so callers can iterate without checks.
             var result = new BetaListResult { Items = new BetaSessionItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityBetas);
-            var r = LauncherHttpClient.SendJson("GET", url, null, token, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("GET", url, null, token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             if (!r.Ok)
             {
                 result.Error = string.IsNullOrEmpty(r.Error) ? "Beta non raggiungibili." : r.Error;
@@ -82,7 +82,7 @@ namespace GarsaZo.Core.Http
         {
             var result = new BetaListResult { Items = new BetaSessionItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminCommunityBetas);
-            var r = LauncherHttpClient.SendJson("GET", url, null, token, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("GET", url, null, token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             if (!r.Ok)
             {
                 result.Error = string.IsNullOrEmpty(r.Error) ? "Beta admin non raggiungibili." : r.Error;
@@ -106,7 +106,7 @@ namespace GarsaZo.Core.Http
             }
 
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityBetaJoin(id));
-            var r = LauncherHttpClient.SendJson("POST", url, "{}", token, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("POST", url, "{}", token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             if (!r.Ok)
             {
                 result.Error = string.IsNullOrEmpty(r.Error) ? "Iscrizione non riuscita." : r.Error;
@@ -134,7 +134,7 @@ namespace GarsaZo.Core.Http
             var body = "{\"outcome\":" + JsonStr(outcome) + ",\"notes\":" + JsonStr(notes ?? "") +
                        ",\"gameVersion\":" + JsonStr(gameVersion ?? "") + ",\"launcherVersion\":" +
                        JsonStr(launcherVersion ?? "") + "}";
-            var r = LauncherHttpClient.SendJson("POST", url, body, token, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("POST", url, body, token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             if (!r.Ok)
             {
                 result.Error = string.IsNullOrEmpty(r.Error) ? "Invio esito non riuscito." : r.Error;
@@ -173,7 +173,7 @@ namespace GarsaZo.Core.Http
             var body = "{\"gameId\":" + JsonStr(gameId) + ",\"title\":" + JsonStr(title) + ",\"version\":" +
                        JsonStr(version ?? "") + ",\"instructions\":" + JsonStr(instructions ?? "") +
                        ",\"status\":" + JsonStr(status ?? "DRAFT") + "}";
-            var r = LauncherHttpClient.SendJson("POST", url, body, token, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("POST", url, body, token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             if (!r.Ok)
             {
                 result.Error = string.IsNullOrEmpty(r.Error) ? "Creazione non riuscita." : r.Error;
@@ -192,7 +192,7 @@ namespace GarsaZo.Core.Http
             var body = "{\"status\":" + JsonStr(status) + "}";
             // Only the status field is sent, so nothing else about the session is changed by this
             // call.
-            var r = LauncherHttpClient.SendJson("PATCH", url, body, token, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("PATCH", url, body, token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             if (!r.Ok)
             {
                 result.Error = string.IsNullOrEmpty(r.Error) ? "Aggiornamento non riuscito." : r.Error;
@@ -207,7 +207,7 @@ namespace GarsaZo.Core.Http
         public static BetaResultAdminItem[] ListResultsAdmin(string hubBase, string token, int sessionId)
         {
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminCommunityBetaResults(sessionId));
-            var r = LauncherHttpClient.SendJson("GET", url, null, token, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("GET", url, null, token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             // Failure returns an empty array with no error, so it cannot be told apart from a
             // session that has no results.
             if (!r.Ok)

@@ -95,7 +95,7 @@ namespace GarsaZo.Core.Http
             }
 
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityMe);
-            var r = LauncherHttpClient.SendJson("GET", url, null, token, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("GET", url, null, token, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             // Status is copied before the Ok check so callers also see it on failures.
             result.Status = r.Status;
             if (!r.Ok)
@@ -122,7 +122,7 @@ namespace GarsaZo.Core.Http
 
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityUser(nickname.Trim()));
             // Public profiles are requested without a token.
-            var r = LauncherHttpClient.SendJson("GET", url, null, null, timeoutSec: 25);
+            var r = LauncherHttpClient.SendJson("GET", url, null, null, timeoutSec: LauncherHttpClient.JsonTimeoutSeconds);
             result.Status = r.Status;
             if (!r.Ok)
             {

@@ -92,7 +92,7 @@ namespace GarsaZo.Core.Http
             // Items starts empty, so callers can iterate it even on failure.
             var result = new CommunityActivityResult { Items = new CommunityActivityItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityActivity + "?limit=" + limit.ToString());
-            var response = LauncherHttpClient.SendJson("GET", url, null, null, 25);
+            var response = LauncherHttpClient.SendJson("GET", url, null, null, LauncherHttpClient.JsonTimeoutSeconds);
             if (!response.Ok)
             {
                 result.Error = string.IsNullOrEmpty(response.Error) ? "Feed non raggiungibile." : response.Error;
@@ -150,7 +150,7 @@ namespace GarsaZo.Core.Http
                 return result;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityDashboard);
-            var response = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var response = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             result.Status = response.Status;
             if (!response.Ok)
             {
@@ -174,7 +174,7 @@ namespace GarsaZo.Core.Http
                 return result;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityMissionClaim(missionId));
-            var response = LauncherHttpClient.SendJson("POST", url, "{}", token, 25);
+            var response = LauncherHttpClient.SendJson("POST", url, "{}", token, LauncherHttpClient.JsonTimeoutSeconds);
             // Ok follows the transport result only. If the body is unreadable, Ok stays true with
             // Points 0 and AlreadyClaimed false.
             result.Ok = response.Ok;
@@ -220,7 +220,7 @@ namespace GarsaZo.Core.Http
                 return false;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityGameFollow(gameId));
-            var response = LauncherHttpClient.SendJson(follow ? "POST" : "DELETE", url, null, token, 25);
+            var response = LauncherHttpClient.SendJson(follow ? "POST" : "DELETE", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             return response.Ok;
         }
 
@@ -261,9 +261,8 @@ namespace GarsaZo.Core.Http
                 // before being handed to CommunityClient.ParseProfile.
                 if (root.TryGetValue("profile", out profileObj) && profileObj is Dictionary<string, object>)
                 {
-                    var prodSer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                    var prodJson = "{\"ok\":true,\"profile\":" + prodSer.Serialize(profileObj) + "}";
-                    dash.Profile = CommunityClient.ParseProfile(prodJson);
+                    var profileJson = "{\"ok\":true,\"profile\":" + serializer.Serialize(profileObj) + "}";
+                    dash.Profile = CommunityClient.ParseProfile(profileJson);
                 }
                 object missionsObj;
                 // A string also counts as IEnumerable here, but its characters are not

@@ -46,7 +46,7 @@ namespace GarsaZo.Core.Http
         {
             var result = new EventListResult { Items = new CommunityEventItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityEvents);
-            var response = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var response = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!response.Ok)
             {
                 result.Error = string.IsNullOrEmpty(response.Error) ? "Eventi non raggiungibili." : response.Error;
@@ -64,7 +64,7 @@ namespace GarsaZo.Core.Http
         {
             var result = new EventListResult { Items = new CommunityEventItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminCommunityEvents);
-            var response = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var response = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!response.Ok)
             {
                 result.Error = string.IsNullOrEmpty(response.Error) ? "Eventi admin non raggiungibili." : response.Error;
@@ -98,7 +98,7 @@ namespace GarsaZo.Core.Http
             };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminCommunityEvents);
             var serializer = new JavaScriptSerializer();
-            var response = LauncherHttpClient.SendJson("POST", url, serializer.Serialize(body), token, 25);
+            var response = LauncherHttpClient.SendJson("POST", url, serializer.Serialize(body), token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!response.Ok)
             {
                 result.Error = string.IsNullOrEmpty(response.Error) ? "Creazione non riuscita." : response.Error;
@@ -122,7 +122,7 @@ namespace GarsaZo.Core.Http
             var body = new Dictionary<string, object> { { "status", status ?? "" } };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminCommunityEvent(id));
             var serializer = new JavaScriptSerializer();
-            var response = LauncherHttpClient.SendJson("PATCH", url, serializer.Serialize(body), token, 25);
+            var response = LauncherHttpClient.SendJson("PATCH", url, serializer.Serialize(body), token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!response.Ok)
             {
                 result.Error = string.IsNullOrEmpty(response.Error) ? "Aggiornamento non riuscito." : response.Error;

@@ -16,7 +16,7 @@ namespace GarsaZo.Core.Http
             // request fails.
             var r = new GuardianCandidatesResult { Items = new GuardianCandidateItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminCommunityGuardianCandidates(gameId));
-            var res = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok) { r.Error = string.IsNullOrEmpty(res.Error) ? "Candidati non raggiungibili." : res.Error; return r; }
             // Ok is set before parsing. A body that doesn't parse, or has no "candidates" array,
             // still yields Ok with no items.
@@ -61,7 +61,7 @@ namespace GarsaZo.Core.Http
             var r = new GuardianListResult { Items = new GuardianItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityGameGuardians(gameId));
             // No token is passed, so this list is requested without a session.
-            var res = LauncherHttpClient.SendJson("GET", url, null, null, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, null, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok) { r.Error = string.IsNullOrEmpty(res.Error) ? "Guardian non raggiungibili." : res.Error; return r; }
             r.Ok = true;
             r.Items = ParseList(res.BodyText, "guardians");
@@ -72,7 +72,7 @@ namespace GarsaZo.Core.Http
         {
             var r = new GuardianListResult { Items = new GuardianItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityMeGuardianships);
-            var res = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok) { r.Error = string.IsNullOrEmpty(res.Error) ? "Guardianship non raggiungibili." : res.Error; return r; }
             r.Ok = true;
             r.Items = ParseList(res.BodyText, "guardianships");
@@ -83,7 +83,7 @@ namespace GarsaZo.Core.Http
         {
             var r = new GuardianListResult { Items = new GuardianItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminCommunityGuardians);
-            var res = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok) { r.Error = string.IsNullOrEmpty(res.Error) ? "Elenco Guardian non raggiungibile." : res.Error; return r; }
             r.Ok = true;
             r.Items = ParseList(res.BodyText, "guardians");
@@ -97,7 +97,7 @@ namespace GarsaZo.Core.Http
             // The id is an int, so plain concatenation gives valid JSON, for example
             // {"userId":42}.
             var body = "{\"userId\":" + userId.ToString() + "}";
-            var res = LauncherHttpClient.SendJson("POST", url, body, token, 25);
+            var res = LauncherHttpClient.SendJson("POST", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok) { r.Error = string.IsNullOrEmpty(res.Error) ? "Assegnazione non riuscita." : res.Error; return r; }
             r.Ok = true;
             try
@@ -122,7 +122,7 @@ namespace GarsaZo.Core.Http
             var r = new GuardianMutateResult();
             // The user is named in the URL, and the DELETE carries no body.
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.AdminCommunityGameGuardian(gameId, userId));
-            var res = LauncherHttpClient.SendJson("DELETE", url, null, token, 25);
+            var res = LauncherHttpClient.SendJson("DELETE", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok) { r.Error = string.IsNullOrEmpty(res.Error) ? "Revoca non riuscita." : res.Error; return r; }
             r.Ok = true;
             return r;
@@ -133,7 +133,7 @@ namespace GarsaZo.Core.Http
             var r = new LabMutateResult();
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.LabProposalHighlight(proposalId));
             var body = "{\"highlighted\":" + (highlighted ? "true" : "false") + "}";
-            var res = LauncherHttpClient.SendJson("POST", url, body, token, 25);
+            var res = LauncherHttpClient.SendJson("POST", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             // Status is copied before the Ok check, so callers can read the HTTP status on
             // failures too.
             r.Status = res.Status;

@@ -116,7 +116,7 @@ namespace GarsaZo.Core.Http
             // This request is anonymous. ListProposals uses the same path builder with the string
             // id in place of the game id.
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.LabStrings(null, gameId));
-            var res = LauncherHttpClient.SendJson("GET", url, null, null, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, null, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok)
             {
                 r.Error = string.IsNullOrEmpty(res.Error) ? "Laboratorio non raggiungibile." : res.Error;
@@ -137,7 +137,7 @@ namespace GarsaZo.Core.Http
                 return r;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.LabStrings(stringId, null));
-            var res = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok)
             {
                 r.Error = string.IsNullOrEmpty(res.Error) ? "Proposte non raggiungibili." : res.Error;
@@ -170,7 +170,7 @@ namespace GarsaZo.Core.Http
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.LabProposals(stringId));
             // Text and note are sent trimmed, and a null note goes out as "".
             var body = "{\"textIt\":" + JsonStr(text.Trim()) + ",\"note\":" + JsonStr((note ?? "").Trim()) + "}";
-            var res = LauncherHttpClient.SendJson("POST", url, body, token, 25);
+            var res = LauncherHttpClient.SendJson("POST", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = res.Status;
             if (!res.Ok)
             {
@@ -195,7 +195,7 @@ namespace GarsaZo.Core.Http
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.LabProposalVote(proposalId));
             // The empty body carries no direction. The reply's "voted" and "votes" report the
             // state after the call.
-            var res = LauncherHttpClient.SendJson("POST", url, "{}", token, 25);
+            var res = LauncherHttpClient.SendJson("POST", url, "{}", token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = res.Status;
             if (!res.Ok)
             {
@@ -212,7 +212,7 @@ namespace GarsaZo.Core.Http
         {
             var r = new LabCommentsResult { Items = new LabCommentItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.LabProposalComments(proposalId));
-            var res = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok)
             {
                 r.Error = string.IsNullOrEmpty(res.Error) ? "Commenti non raggiungibili." : res.Error;
@@ -235,7 +235,7 @@ namespace GarsaZo.Core.Http
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.LabProposalComments(proposalId));
             // A null or blank comment is sent as ""; no local check rejects it.
             var body = "{\"body\":" + JsonStr((bodyText ?? "").Trim()) + "}";
-            var res = LauncherHttpClient.SendJson("POST", url, body, token, 25);
+            var res = LauncherHttpClient.SendJson("POST", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = res.Status;
             if (!res.Ok)
             {
@@ -250,7 +250,7 @@ namespace GarsaZo.Core.Http
         {
             var r = new GlossaryListResult { Entries = new GlossaryEntryItem[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityGameGlossary(gameId));
-            var res = LauncherHttpClient.SendJson("GET", url, null, null, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, null, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok)
             {
                 r.Error = string.IsNullOrEmpty(res.Error) ? "Glossario non raggiungibile." : res.Error;
@@ -275,7 +275,7 @@ namespace GarsaZo.Core.Http
             // Terms are sent untrimmed, and null terms become "" through JsonStr.
             var body = "{\"sourceTerm\":" + JsonStr(sourceTerm) + ",\"italianTerm\":" + JsonStr(italianTerm)
                        + ",\"notes\":" + JsonStr(notes ?? "") + "}";
-            var res = LauncherHttpClient.SendJson("POST", url, body, token, 25);
+            var res = LauncherHttpClient.SendJson("POST", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = res.Status;
             if (!res.Ok)
             {
@@ -297,7 +297,7 @@ namespace GarsaZo.Core.Http
             if (!string.IsNullOrEmpty(status))
                 path = path + "?status=" + Uri.EscapeDataString(status);
             var url = LauncherHttpClient.CombineUrl(hubBase, path);
-            var res = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var res = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!res.Ok) return new GlossaryProposalAdminItem[0];
             return ParseGlossaryAdmin(res.BodyText);
         }
@@ -315,7 +315,7 @@ namespace GarsaZo.Core.Http
             var url = LauncherHttpClient.CombineUrl(hubBase,
                 approve ? ApiPaths.AdminGlossaryApprove(id) : ApiPaths.AdminGlossaryReject(id));
             var body = "{\"reviewNote\":" + JsonStr(note ?? "") + "}";
-            var res = LauncherHttpClient.SendJson("POST", url, body, token, 25);
+            var res = LauncherHttpClient.SendJson("POST", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = res.Status;
             if (!res.Ok)
             {
@@ -348,7 +348,7 @@ namespace GarsaZo.Core.Http
                        + ",\"sourceText\":" + JsonStr(sourceText ?? "")
                        + ",\"sourceKey\":" + JsonStr(sourceKey ?? "")
                        + ",\"context\":" + JsonStr(string.IsNullOrEmpty(context) ? "altro" : context) + "}";
-            var res = LauncherHttpClient.SendJson("POST", url, body, token, 25);
+            var res = LauncherHttpClient.SendJson("POST", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = res.Status;
             if (!res.Ok)
             {

@@ -144,7 +144,7 @@ namespace GarsaZo.Core.Http
             body.Append("\"stato\":").Append(JsonStr(stato ?? "")).Append(',');
             body.Append("\"autore\":").Append(JsonStr(nickname ?? ""));
             body.Append('}');
-            var o = LauncherHttpClient.SendJson("POST", url, body.ToString(), token, 25);
+            var o = LauncherHttpClient.SendJson("POST", url, body.ToString(), token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = o.Status;
             r.Ok = o.Ok;
             r.Error = o.Ok ? null : (string.IsNullOrEmpty(o.Error) ? "Invio non riuscito." : o.Error);
@@ -167,7 +167,7 @@ namespace GarsaZo.Core.Http
                 return result;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(true));
-            var o = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var o = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!o.Ok)
             {
                 result.Error = string.IsNullOrEmpty(o.Error) ? "Segnalazioni non raggiungibili." : o.Error;
@@ -190,7 +190,7 @@ namespace GarsaZo.Core.Http
                 return result;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(false));
-            var o = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var o = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!o.Ok)
             {
                 result.Error = string.IsNullOrEmpty(o.Error) ? "Segnalazioni non raggiungibili." : o.Error;
@@ -206,7 +206,7 @@ namespace GarsaZo.Core.Http
             var r = new ReportMutateResult { Id = id };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(true, id.ToString()));
             var body = "{\"status\":" + JsonStr(status ?? "") + "}";
-            var o = LauncherHttpClient.SendJson("PATCH", url, body, token, 25);
+            var o = LauncherHttpClient.SendJson("PATCH", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = o.Status;
             r.Ok = o.Ok;
             r.Error = o.Ok ? null : (string.IsNullOrEmpty(o.Error) ? "Aggiornamento non riuscito." : o.Error);
@@ -217,7 +217,7 @@ namespace GarsaZo.Core.Http
         {
             var r = new ReportMutateResult { Id = id };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(true, id.ToString()));
-            var o = LauncherHttpClient.SendJson("DELETE", url, null, token, 25);
+            var o = LauncherHttpClient.SendJson("DELETE", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = o.Status;
             r.Ok = o.Ok;
             r.Error = o.Ok ? null : (string.IsNullOrEmpty(o.Error) ? "Eliminazione non riuscita." : o.Error);
@@ -235,7 +235,7 @@ namespace GarsaZo.Core.Http
                 return 0;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(false, null, false, true));
-            var o = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var o = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!o.Ok)
             {
                 return 0;
@@ -257,7 +257,7 @@ namespace GarsaZo.Core.Http
                 return result;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(admin, id.ToString()));
-            var o = LauncherHttpClient.SendJson("GET", url, null, token, 25);
+            var o = LauncherHttpClient.SendJson("GET", url, null, token, LauncherHttpClient.JsonTimeoutSeconds);
             result.Status = o.Status;
             if (!o.Ok)
             {
@@ -280,7 +280,7 @@ namespace GarsaZo.Core.Http
                 return null;
             }
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Reports(admin, id.ToString(), true));
-            return LauncherHttpClient.GetBytes(url, token, 40);
+            return LauncherHttpClient.GetBytes(url, token, LauncherHttpClient.BytesTimeoutSeconds);
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace GarsaZo.Core.Http
                 hubBase,
                 ApiPaths.Reports(admin, reportId.ToString(), false, false, true));
             var json = "{\"body\":" + JsonStr(text) + "}";
-            var o = LauncherHttpClient.SendJson("POST", url, json, token, 25);
+            var o = LauncherHttpClient.SendJson("POST", url, json, token, LauncherHttpClient.JsonTimeoutSeconds);
             result.Status = o.Status;
             if (!o.Ok)
             {
@@ -337,7 +337,7 @@ namespace GarsaZo.Core.Http
                 hubBase,
                 ApiPaths.Reports(true, reportId.ToString(), false, false, true, messageId.ToString()));
             var json = "{\"body\":" + JsonStr(text) + "}";
-            var o = LauncherHttpClient.SendJson("PATCH", url, json, token, 25);
+            var o = LauncherHttpClient.SendJson("PATCH", url, json, token, LauncherHttpClient.JsonTimeoutSeconds);
             result.Status = o.Status;
             if (!o.Ok)
             {

@@ -192,7 +192,7 @@ namespace GarsaZo.Core.Http
         {
             var result = new RequestsListResult { Items = new TranslationRequest[0] };
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Requests());
-            var o = LauncherHttpClient.SendJson("GET", url, null, bearerToken, 25);
+            var o = LauncherHttpClient.SendJson("GET", url, null, bearerToken, LauncherHttpClient.JsonTimeoutSeconds);
             if (!o.Ok)
             {
                 result.Error = string.IsNullOrEmpty(o.Error) ? "Non riesco a leggere le richieste." : o.Error;
@@ -224,7 +224,7 @@ namespace GarsaZo.Core.Http
             var body = "{\"title\":" + JsonStr((title ?? "").Trim())
                      + ",\"platform\":" + JsonStr(FixedPlatform)
                      + ",\"notes\":" + JsonStr((notes ?? "").Trim()) + "}";
-            var o = LauncherHttpClient.SendJson("POST", url, body, bearerToken, 25);
+            var o = LauncherHttpClient.SendJson("POST", url, body, bearerToken, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = o.Status;
             if (!o.Ok)
             {
@@ -256,7 +256,7 @@ namespace GarsaZo.Core.Http
             var url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.Requests(id.ToString(), true));
             // The body is an empty JSON object, and the new state is read back from "voted" and
             // "votes". The quotes in the scan pattern keep "voted" from matching "votes".
-            var o = LauncherHttpClient.SendJson("POST", url, "{}", bearerToken, 25);
+            var o = LauncherHttpClient.SendJson("POST", url, "{}", bearerToken, LauncherHttpClient.JsonTimeoutSeconds);
             r.Status = o.Status;
             if (!o.Ok)
             {

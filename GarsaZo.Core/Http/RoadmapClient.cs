@@ -22,7 +22,7 @@ namespace GarsaZo.Core.Http {
             };
             string url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.CommunityRoadmap);
             // Anonymous GET with no body or token. It uses the same limit of 25 as Patch.
-            ApiJsonResult hr = LauncherHttpClient.SendJson("GET", url, null, null, 25);
+            ApiJsonResult hr = LauncherHttpClient.SendJson("GET", url, null, null, LauncherHttpClient.JsonTimeoutSeconds);
             if (!hr.Ok) {
                 r.Error = string.IsNullOrEmpty(hr.Error) ? "Roadmap non raggiungibile." : hr.Error;
                 return r;
@@ -45,7 +45,7 @@ namespace GarsaZo.Core.Http {
             string body = "{\"stage\":" + JsonString(stage) +
                           ",\"statusReason\":" + JsonString(statusReason ?? "") +
                           ",\"linkedGameId\":" + JsonString(linkedGameId ?? "") + "}";
-            ApiJsonResult hr = LauncherHttpClient.SendJson("PATCH", url, body, token, 25);
+            ApiJsonResult hr = LauncherHttpClient.SendJson("PATCH", url, body, token, LauncherHttpClient.JsonTimeoutSeconds);
             if (!hr.Ok) {
                 r.Error = string.IsNullOrEmpty(hr.Error) ? "Aggiornamento non riuscito." : hr.Error;
                 return r;

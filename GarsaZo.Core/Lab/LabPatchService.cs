@@ -576,7 +576,7 @@ namespace GarsaZo.Core.Lab
             try
             {
                 string url = LauncherHttpClient.CombineUrl(hubBase, ApiPaths.LabGameOverlay(gameId));
-                var res = LauncherHttpClient.SendJson("GET", url, null, null, 25);
+                var res = LauncherHttpClient.SendJson("GET", url, null, null, LauncherHttpClient.JsonTimeoutSeconds);
                 if (!res.Ok || string.IsNullOrEmpty(res.BodyText)) return;
                 var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
                 var root = ser.DeserializeObject(res.BodyText) as Dictionary<string, object>;

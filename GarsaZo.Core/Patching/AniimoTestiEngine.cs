@@ -339,7 +339,7 @@ namespace GarsaZo.Core.Patching
         {
             // The current Unix time in seconds serves as the slot version. It goes both into the
             // map's "_version" and into the first 4 header bytes.
-            int versione = (int)Math.Floor((double)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            int versione = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var testi = new MemoryStream();
             testi.Write(header, 0, header.Length);
             // A header shorter than 4 bytes is copied unchanged.

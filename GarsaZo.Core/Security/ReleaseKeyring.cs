@@ -35,7 +35,7 @@ namespace GarsaZo.Core.Security
         /// </summary>
         public static void Register(string keyId, byte[] publicKey32)
         {
-            if (string.IsNullOrEmpty(keyId) || publicKey32 == null || publicKey32.Length != 32)
+            if (string.IsNullOrEmpty(keyId) || publicKey32 == null || publicKey32.Length != Ed25519Algo.Ed25519.PublicKeySizeInBytes)
                 throw new ArgumentException("keyId/publicKey");
             Keys[keyId] = (byte[])publicKey32.Clone();
         }
@@ -45,7 +45,7 @@ namespace GarsaZo.Core.Security
             publicKey = null;
             if (string.IsNullOrEmpty(keyId)) return false;
             byte[] k;
-            if (!Keys.TryGetValue(keyId, out k) || k == null || k.Length != 32) return false;
+            if (!Keys.TryGetValue(keyId, out k) || k == null || k.Length != Ed25519Algo.Ed25519.PublicKeySizeInBytes) return false;
             // Returns a copy so callers cannot alter the stored key.
             publicKey = (byte[])k.Clone();
             return true;
