@@ -153,9 +153,9 @@ namespace GarsaZo.Core.Games {
             if (!string.IsNullOrEmpty(cartellaFiltro)) {
                 foreach (string dr in radici) {
                     try {
-                        foreach (string father in Directory.GetDirectories(dr, cartellaFiltro)) {
-                            string test = Path.Combine(father, sonda);
-                            if (File.Exists(test) || Directory.Exists(test)) return father;
+                        foreach (string cartella in Directory.GetDirectories(dr, cartellaFiltro)) {
+                            string test = Path.Combine(cartella, sonda);
+                            if (File.Exists(test) || Directory.Exists(test)) return cartella;
                         }
                     } catch { }
                 }

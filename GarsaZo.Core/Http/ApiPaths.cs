@@ -21,9 +21,9 @@ namespace GarsaZo.Core.Http
             bool unread = false, bool messages = false, string messageId = null)
         {
             if (unread) return "/api/v1/reports/unread";
-            string backend = admin ? "/api/v1/admin/reports" : "/api/v1/reports";
-            if (string.IsNullOrEmpty(id)) return backend;
-            string baseId = backend + "/" + id;
+            string listRoute = admin ? "/api/v1/admin/reports" : "/api/v1/reports";
+            if (string.IsNullOrEmpty(id)) return listRoute;
+            string baseId = listRoute + "/" + id;
             if (screenshot) return baseId + "/screenshot";
             if (messages)
             {

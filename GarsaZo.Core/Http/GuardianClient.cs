@@ -35,10 +35,10 @@ namespace GarsaZo.Core.Http
                     // reputationScore stays null when it is absent, null or not convertible. This
                     // keeps "no score" apart from a score of 0.
                     double? rep = null;
-                    object rep2;
-                    if (d.TryGetValue("reputationScore", out rep2) && rep2 != null)
+                    object repObj;
+                    if (d.TryGetValue("reputationScore", out repObj) && repObj != null)
                     {
-                        try { rep = Convert.ToDouble(rep2); } catch { rep = null; }
+                        try { rep = Convert.ToDouble(repObj); } catch { rep = null; }
                     }
                     list.Add(new GuardianCandidateItem
                     {

@@ -77,15 +77,15 @@ namespace GarsaZo.Core.IO
             if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
                 Directory.CreateDirectory(folder);
 
-            var arr = new StringBuilder();
-            arr.Append('"').Append(PrefKey).Append("\": [");
+            var sb = new StringBuilder();
+            sb.Append('"').Append(PrefKey).Append("\": [");
             for (int i = 0; i < keys.Count; i++)
             {
-                if (i > 0) arr.Append(", ");
-                arr.Append(JsonStr(keys[i]));
+                if (i > 0) sb.Append(", ");
+                sb.Append(JsonStr(keys[i]));
             }
-            arr.Append(']');
-            string replacement = arr.ToString();
+            sb.Append(']');
+            string replacement = sb.ToString();
 
             string json = File.Exists(configPath) ? File.ReadAllText(configPath, Encoding.UTF8) : "";
             if (string.IsNullOrWhiteSpace(json))

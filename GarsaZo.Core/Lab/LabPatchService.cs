@@ -61,7 +61,7 @@ namespace GarsaZo.Core.Lab
                 return r;
             }
 
-            CatalogLingua it = FindIt(game);
+            CatalogLingua it = FindItalian(game);
             string ver = it != null ? (it.Versione ?? "") : "";
             string url = it != null ? (it.Url ?? "").Trim() : "";
             string sha = it != null ? (it.Sha256 ?? "").Trim().ToLowerInvariant() : "";
@@ -409,7 +409,7 @@ namespace GarsaZo.Core.Lab
             return c < 0 ? name : name.Substring(c + 1);
         }
 
-        private static CatalogLingua FindIt(CatalogGame game)
+        private static CatalogLingua FindItalian(CatalogGame game)
         {
             if (game == null || game.Lingue == null) return null;
             foreach (var l in game.Lingue)

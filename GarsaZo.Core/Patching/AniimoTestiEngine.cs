@@ -355,7 +355,7 @@ namespace GarsaZo.Core.Patching
 
             // Identical strings are stored once. Two keys with the same text share one [offset,
             // length] pair.
-            var straAlrove = new Dictionary<string, int[]>(StringComparer.Ordinal);
+            var giaScritti = new Dictionary<string, int[]>(StringComparer.Ordinal);
             var mappa = new System.Text.StringBuilder();
             mappa.Append("{\n    \"_count\": ").Append(inglese.Count)
                  .Append(",\n    \"_version\": ").Append(versione);
@@ -388,13 +388,13 @@ namespace GarsaZo.Core.Patching
                     nuove++;
 
                 int[] pos;
-                if (!straAlrove.TryGetValue(usa, out pos))
+                if (!giaScritti.TryGetValue(usa, out pos))
                 {
                     byte[] b = System.Text.Encoding.UTF8.GetBytes(usa);
                     // The offset is absolute within the blob, header included. The length counts
                     // UTF-8 bytes, not characters.
                     pos = new[] { (int)testi.Length, b.Length };
-                    straAlrove[usa] = pos;
+                    giaScritti[usa] = pos;
                     testi.Write(b, 0, b.Length);
                 }
                 mappa.Append(",\n    \"").Append(chiave).Append("\": [").Append(pos[0])

@@ -23,10 +23,10 @@ namespace GarsaZo.Core.Patching
             string payload = Path.Combine(estratto, "payload");
             // When there is no "payload" subfolder, the whole extracted folder is the source.
             if (!Directory.Exists(payload)) payload = estratto;
-            string radiceNorm = Path.GetFullPath(payload);
+            string payloadNorm = Path.GetFullPath(payload);
             // The trailing separator stops the prefix test below from matching a sibling folder
             // such as "payload2".
-            if (!radiceNorm.EndsWith(Path.DirectorySeparatorChar.ToString())) radiceNorm += Path.DirectorySeparatorChar;
+            if (!payloadNorm.EndsWith(Path.DirectorySeparatorChar.ToString())) payloadNorm += Path.DirectorySeparatorChar;
 
             var origini = new List<string>();
             foreach (string f in Directory.GetFiles(payload, "*", SearchOption.AllDirectories))
@@ -51,9 +51,9 @@ namespace GarsaZo.Core.Patching
                 string completo = Path.GetFullPath(orig);
                 // A file whose full path is not under the source root is skipped. The counter
                 // still advances, so progress ends at 90.
-                if (!completo.StartsWith(radiceNorm, StringComparison.OrdinalIgnoreCase))
+                if (!completo.StartsWith(payloadNorm, StringComparison.OrdinalIgnoreCase))
                     continue;
-                string relativo = completo.Substring(radiceNorm.Length);
+                string relativo = completo.Substring(payloadNorm.Length);
                 string dest = Path.Combine(radice, relativo);
                 // Progress runs from 10 to 90 across the files.
                 report((int)(10 + 80.0 * fatti / origini.Count), "Installo " + relativo);

@@ -63,17 +63,17 @@ namespace GarsaZo.Core.Patching
 
                 // The name is searched with byte 13 in front of it. pos lands on that byte, which
                 // is why the copy starts at pos + 1.
-                string genNuova = Encoding.ASCII.GetString(new byte[] { 13 }) + "export_it.xml";
-                string genVecchia = Encoding.ASCII.GetString(new byte[] { 13 }) + "export_de.xml";
+                string nomeNuovo = Encoding.ASCII.GetString(new byte[] { 13 }) + "export_it.xml";
+                string nomeVecchio = Encoding.ASCII.GetString(new byte[] { 13 }) + "export_de.xml";
                 // ISO-8859-1 maps each byte to one char, so a string index equals a byte offset in
                 // header.
                 string testo = Encoding.GetEncoding("ISO-8859-1").GetString(header);
-                int pos = testo.IndexOf(genNuova, StringComparison.Ordinal);
+                int pos = testo.IndexOf(nomeNuovo, StringComparison.Ordinal);
                 // A header that already names export_it.xml is left as it is. If neither name is
                 // found, only the slot is written.
                 if (pos < 0)
                 {
-                    pos = testo.IndexOf(genVecchia, StringComparison.Ordinal);
+                    pos = testo.IndexOf(nomeVecchio, StringComparison.Ordinal);
                     if (pos >= 0)
                     {
                         // Both names are 13 characters long, so the rename overwrites them in

@@ -223,17 +223,17 @@ namespace GarsaZo.Core.Patching
                     if (pak.File != null) files = new[] { pak.File };
                     break;
                 case "farever_slot":
-                    GarsaZo.Core.Catalog.CatalogMotore mf = req.Lingua.Motore;
+                    GarsaZo.Core.Catalog.CatalogMotore motore = req.Lingua.Motore;
                     // Without a Motore, the slot values are 0, so any non-empty XML is rejected. A
                     // Motore with a null File falls back to export_it.xml inside
                     // FareverSlotEngine.
-                    string xmlTarget = mf != null ? mf.File : "export_it.xml";
-                    FareverInstallResult faf = FareverSlotEngine.Install(req.Radice, extract, statoDir,
+                    string xmlTarget = motore != null ? motore.File : "export_it.xml";
+                    FareverInstallResult farever = FareverSlotEngine.Install(req.Radice, extract, statoDir,
                         xmlTarget,
-                        mf != null ? mf.HeaderSize : 0, mf != null ? mf.DataOfs : 0,
-                        mf != null ? mf.SlotSize : 0, step);
-                    files = new[] { faf.XmlFile };
-                    mods = new[] { faf.PakModificato };
+                        motore != null ? motore.HeaderSize : 0, motore != null ? motore.DataOfs : 0,
+                        motore != null ? motore.SlotSize : 0, step);
+                    files = new[] { farever.XmlFile };
+                    mods = new[] { farever.PakModificato };
                     break;
                 case "aniimo_testi":
                     string source = extract;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Http = GarsaZo.Core.Http.RemoteFileDownloader;
+using Downloader = GarsaZo.Core.Http.RemoteFileDownloader;
 
 namespace GarsaZo.Core.Security
 {
@@ -50,7 +50,7 @@ namespace GarsaZo.Core.Security
             var path = Path.Combine(Path.GetTempPath(), "itapatch-sm-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
-                GarsaZo.Core.Http.RemoteFileDownloader.DownloadToFile(url, path, null);
+                Downloader.DownloadToFile(url, path, null);
                 var json = File.ReadAllText(path);
                 return Parse(json);
             }
