@@ -666,9 +666,8 @@ namespace GarsaZo.App
                 Foreground = Brush("#E6C27A"), FontSize = 11, Margin = new Thickness(0, 6, 0, 0)
             });
             card.Child = inner;
-            ReportItem item = it;
             // Handled stops the click from bubbling to parent elements.
-            card.MouseLeftButtonUp += (s, e) => { e.Handled = true; MostraDettaglio(win, item); };
+            card.MouseLeftButtonUp += (s, e) => { e.Handled = true; MostraDettaglio(win, it); };
             return card;
         }
 
@@ -1012,9 +1011,8 @@ namespace GarsaZo.App
             AdminGameItem[] items = r.Games ?? new AdminGameItem[0];
             if (esito != null) esito.Text = items.Length + " giochi.";
             if (vuoto != null) vuoto.Visibility = items.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
-            foreach (AdminGameItem it in items)
+            foreach (AdminGameItem item in items)
             {
-                AdminGameItem item = it;
                 Border card = new Border
                 {
                     CornerRadius = new CornerRadius(10), Background = Brush("#99141218"),

@@ -267,7 +267,7 @@ namespace GarsaZo.App
             {
                 try
                 {
-                    byte[] bytes = LauncherHttpClient.GetBytes(url, null, 40);
+                    byte[] bytes = LauncherHttpClient.GetBytes(url, null, LauncherHttpClient.BytesTimeoutSeconds);
                     if (bytes == null || bytes.Length < 16)
                     {
                         return;

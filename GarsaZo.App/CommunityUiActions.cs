@@ -247,9 +247,8 @@ namespace GarsaZo.App
             var list = missions ?? new CommunityMissionItem[0];
             if (empty != null) empty.Visibility = list.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-            foreach (var m in list)
+            foreach (var item in list)
             {
-                var item = m;
                 // A mission counts as done when the server allows claiming or reports COMPLETED.
                 // The branch below tests claimed first, so a CLAIMED mission never shows the claim
                 // button.
@@ -292,15 +291,6 @@ namespace GarsaZo.App
                     TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(0, 6, 0, 0),
                 });
-                var bar = new Border { Height = 8, CornerRadius = new CornerRadius(4), Background = Brush("#33000000"), Margin = new Thickness(0, 12, 0, 0), ClipToBounds = true };
-                var fill = new Border
-                {
-                    Height = 8,
-                    CornerRadius = new CornerRadius(4),
-                    Background = Brush(claimed ? "#57B96B" : "#E6C27A"),
-                    HorizontalAlignment = HorizontalAlignment.Left,
-                    Width = Math.Max(8, pct * 280),
-                };
                 var barGrid = new Grid { Height = 8, Margin = new Thickness(0, 12, 0, 0) };
                 barGrid.Children.Add(new Border { CornerRadius = new CornerRadius(4), Background = Brush("#44000000") });
                 var barFill = new Grid();
@@ -499,7 +489,6 @@ namespace GarsaZo.App
             {
                 if (string.IsNullOrEmpty(g)) continue;
                 var on = set.Contains(g);
-                var gid = g;
                 var chip = new Border
                 {
                     CornerRadius = new CornerRadius(12),
@@ -516,7 +505,7 @@ namespace GarsaZo.App
                 chip.Child = row;
                 // The requested state is the opposite of the state shown when the chip was drawn.
                 // The chip itself is never updated in place; the reload below redraws every chip.
-                chip.MouseLeftButtonUp += (s, e) => ToggleFollowAsync(win, gid, !on);
+                chip.MouseLeftButtonUp += (s, e) => ToggleFollowAsync(win, g, !on);
                 panel.Children.Add(chip);
             }
         }

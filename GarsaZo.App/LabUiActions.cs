@@ -10,7 +10,7 @@ using GarsaZo.Core.Lab;
 
 namespace GarsaZo.App
 {
-    /// <summary>Laboratorio — Voce 3: griglia giochi (come la home) → lista stringhe → dettaglio proposte.</summary>
+    /// <summary>Laboratorio — griglia giochi (come la home) → lista stringhe → dettaglio proposte.</summary>
     internal static class LabUiActions
     {
         /// <summary>
@@ -475,8 +475,7 @@ namespace GarsaZo.App
             // FindResource throws when the style is missing. Catching it leaves the button with
             // the default look.
             try { btn.Style = win.FindResource("Oro") as Style; } catch { }
-            LabPatchVoce voce = v;
-            btn.Click += delegate { CorrezioneDaPatchAsync(win, voce); };
+            btn.Click += delegate { CorrezioneDaPatchAsync(win, v); };
             Grid.SetColumn(btn, 1);
             grid.Children.Add(btn);
 
@@ -607,9 +606,8 @@ namespace GarsaZo.App
                 if (it.Proposals > 0)
                     stack.Children.Add(new TextBlock { Text = it.Proposals + " proposte", Foreground = Brush("#E6C27A"), FontSize = 11, Margin = new Thickness(0, 6, 0, 0) });
                 card.Child = stack;
-                LabStringItem item = it;
                 // Marked handled so the click does not bubble to parent elements.
-                card.MouseLeftButtonUp += delegate(object s, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; ApriDettaglio(win, item); };
+                card.MouseLeftButtonUp += delegate(object s, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; ApriDettaglio(win, it); };
                 panel.Children.Add(card);
             }
         }

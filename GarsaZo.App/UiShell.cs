@@ -505,13 +505,12 @@ namespace GarsaZo.App
                 }
             }
             FrameworkElement right = Find<FrameworkElement>(win, "PannelloDestro");
-            object colObj = win.FindName("ColDestra");
             bool tradu = nome == "SezTraduzione";
             if (right != null)
             {
                 right.Visibility = tradu ? Visibility.Visible : Visibility.Collapsed;
             }
-            ColumnDefinition col = colObj as ColumnDefinition;
+            ColumnDefinition col = Find<ColumnDefinition>(win, "ColDestra");
             if (col != null)
             {
                 col.Width = tradu ? new GridLength(320) : new GridLength(0);
@@ -1083,8 +1082,6 @@ namespace GarsaZo.App
                 };
                 Border velo = new Border { CornerRadius = new CornerRadius(5), Background = Brush("#660A090B") };
                 cor.Child = velo;
-                // Captured per thumbnail so each click opens its own image.
-                int i = idx;
                 cor.MouseEnter += delegate
                 {
                     cor.BorderBrush = Brush("#B3E6C27A");
@@ -1107,7 +1104,7 @@ namespace GarsaZo.App
                     try
                     {
                         // Opens the image with the shell's default handler. Failures are ignored.
-                        Process.Start(_scattiPaths[i]);
+                        Process.Start(_scattiPaths[idx]);
                     }
                     catch
                     {

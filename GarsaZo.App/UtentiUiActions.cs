@@ -55,9 +55,8 @@ namespace GarsaZo.App
             }
             AdminUserItem[] users = r.Users ?? new AdminUserItem[0];
             if (esito != null) esito.Text = users.Length == 1 ? "1 utente." : users.Length + " utenti.";
-            foreach (AdminUserItem it in users)
+            foreach (AdminUserItem user in users)
             {
-                AdminUserItem user = it;
                 Border card = new Border
                 {
                     CornerRadius = new CornerRadius(10), Background = Brush("#99141218"),
