@@ -430,15 +430,15 @@ namespace GarsaZo.App
                 Grid.SetColumn(info, 1);
                 riga.Children.Add(info);
 
-                TextBlock quando = new TextBlock
+                TextBlock numero = new TextBlock
                 {
                     Text = r.Id > 0 ? "#" + r.Id : "",
                     Foreground = Brush("#6E6656"),
                     FontSize = 11,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                Grid.SetColumn(quando, 2);
-                riga.Children.Add(quando);
+                Grid.SetColumn(numero, 2);
+                riga.Children.Add(numero);
 
                 card.Child = riga;
                 lista.Children.Add(card);

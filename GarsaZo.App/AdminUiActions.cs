@@ -832,20 +832,20 @@ namespace GarsaZo.App
                 }
                 og.N++;
             }
-            List<OpzioneGioco> out_ = new List<OpzioneGioco>();
+            List<OpzioneGioco> ordinati = new List<OpzioneGioco>();
             // These four ids come first when present, then the remaining ids alphabetically. E.g.
             // ids dimraeth, zeta, aniimo, beta give aniimo, dimraeth, beta, zeta.
             string[] ordine = new string[] { "aniimo", "farever", "dragonsword", "dimraeth" };
             foreach (string id in ordine)
             {
                 OpzioneGioco og;
-                if (mappa.TryGetValue(id, out og)) { out_.Add(og); mappa.Remove(id); }
+                if (mappa.TryGetValue(id, out og)) { ordinati.Add(og); mappa.Remove(id); }
             }
             List<string> restanti = new List<string>(mappa.Keys);
             // Sorting is by id, not by display name.
             restanti.Sort(StringComparer.OrdinalIgnoreCase);
-            foreach (string id in restanti) out_.Add(mappa[id]);
-            return out_.ToArray();
+            foreach (string id in restanti) ordinati.Add(mappa[id]);
+            return ordinati.ToArray();
         }
 
         private static List<KeyValuePair<string, List<ReportItem>>> Raggruppa(List<ReportItem> visibili)
@@ -865,20 +865,20 @@ namespace GarsaZo.App
                 }
                 lst.Add(it);
             }
-            List<KeyValuePair<string, List<ReportItem>>> out_ = new List<KeyValuePair<string, List<ReportItem>>>();
+            List<KeyValuePair<string, List<ReportItem>>> ordinati = new List<KeyValuePair<string, List<ReportItem>>>();
             // Same fixed order as OpzioniGioco, so list headings follow the game filter buttons.
             string[] ordine = new string[] { "aniimo", "farever", "dragonsword", "dimraeth" };
             foreach (string id in ordine)
             {
                 List<ReportItem> lst;
-                if (gruppi.TryGetValue(id, out lst)) { out_.Add(new KeyValuePair<string, List<ReportItem>>(nomi[id], lst)); gruppi.Remove(id); }
+                if (gruppi.TryGetValue(id, out lst)) { ordinati.Add(new KeyValuePair<string, List<ReportItem>>(nomi[id], lst)); gruppi.Remove(id); }
             }
             List<string> restanti = new List<string>(gruppi.Keys);
             restanti.Sort(StringComparer.OrdinalIgnoreCase);
             // Headings use the display name, so two ids with the same name get two separate
             // headings.
-            foreach (string k in restanti) out_.Add(new KeyValuePair<string, List<ReportItem>>(nomi[k], gruppi[k]));
-            return out_;
+            foreach (string k in restanti) ordinati.Add(new KeyValuePair<string, List<ReportItem>>(nomi[k], gruppi[k]));
+            return ordinati;
         }
 
         private static string NormStato(string s)
@@ -985,7 +985,7 @@ namespace GarsaZo.App
 
         private static void CaricaVisibilitaAsync(Window win)
         {
-            if (win.FindName("AdminVisEsito") is TextBlock esito0) esito0.Text = "Caricamento...";
+            if (win.FindName("AdminVisEsito") is TextBlock esito) esito.Text = "Caricamento...";
             string hub = AccountUiActions.GetHub();
             string token = ConfigSessionStore.ReadSession(LauncherPaths.ConfigFile).Token;
             Task.Run(() =>

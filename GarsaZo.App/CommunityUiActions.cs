@@ -530,8 +530,8 @@ namespace GarsaZo.App
             // chips were drawn.
             if (string.IsNullOrWhiteSpace(session.Token))
             {
-                var e = win.FindName("CommunityEsito") as TextBlock;
-                if (e != null) e.Text = "Accedi per seguire un gioco.";
+                var esito = win.FindName("CommunityEsito") as TextBlock;
+                if (esito != null) esito.Text = "Accedi per seguire un gioco.";
                 return;
             }
             System.Threading.Tasks.Task.Run(() =>

@@ -61,10 +61,10 @@ namespace GarsaZo.App
                 // Index 0 is always "Tutte le categorie", and Filtra treats index 0 as no category
                 // filter.
                 if (cat != null) { cat.Items.Clear(); cat.Items.Add("Tutte le categorie"); cat.SelectedIndex = 0; }
-                var tab0 = win.FindName("GlossarioTabella") as ListView;
-                if (tab0 != null) tab0.ItemsSource = null;
-                var cnt0 = win.FindName("GlossarioConta") as TextBlock;
-                if (cnt0 != null) cnt0.Text = "";
+                var tab = win.FindName("GlossarioTabella") as ListView;
+                if (tab != null) tab.ItemsSource = null;
+                var cnt = win.FindName("GlossarioConta") as TextBlock;
+                if (cnt != null) cnt.Text = "";
                 return;
             }
             if (vuoto != null) vuoto.Visibility = Visibility.Collapsed;

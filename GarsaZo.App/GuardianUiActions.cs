@@ -74,8 +74,8 @@ namespace GarsaZo.App
 
         public static void CaricaAdminAsync(Window win)
         {
-            var spin = win.FindName("AdminGuardianEsito") as TextBlock;
-            if (spin != null) spin.Text = "Caricamento...";
+            var esito = win.FindName("AdminGuardianEsito") as TextBlock;
+            if (esito != null) esito.Text = "Caricamento...";
             var hub = AccountUiActions.GetHub();
             var token = ConfigSessionStore.ReadSession(LauncherPaths.ConfigFile).Token;
             System.Threading.Tasks.Task.Run(() =>
@@ -167,19 +167,19 @@ namespace GarsaZo.App
         {
             var panel = win.FindName("ListaAdminGuardian") as Panel;
             var empty = win.FindName("AdminGuardianVuoto") as FrameworkElement;
-            var spin = win.FindName("AdminGuardianEsito") as TextBlock;
+            var esito = win.FindName("AdminGuardianEsito") as TextBlock;
             if (panel == null) return;
             panel.Children.Clear();
             // On failure the old cards are already cleared. The error goes to the status text, and
             // the empty-state element keeps its previous visibility.
             if (!r.Ok)
             {
-                if (spin != null) spin.Text = r.Error ?? "Errore.";
+                if (esito != null) esito.Text = r.Error ?? "Errore.";
                 return;
             }
             var items = r.Items ?? Array.Empty<GuardianItem>();
             if (empty != null) empty.Visibility = items.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
-            if (spin != null) spin.Text = items.Length + " Guardian attivi.";
+            if (esito != null) esito.Text = items.Length + " Guardian attivi.";
             foreach (var it in items)
             {
                 var card = new Border
@@ -213,10 +213,10 @@ namespace GarsaZo.App
 
         private static void AssegnaAsync(Window win)
         {
-            var game = win.FindName("AdminGuardianGameId") as TextBox;
+            var gameBox = win.FindName("AdminGuardianGameId") as TextBox;
             var userBox = win.FindName("AdminGuardianUserId") as TextBox;
             var esito = win.FindName("AdminGuardianEsito") as TextBlock;
-            var gid = (game != null ? game.Text : "");
+            var gid = (gameBox != null ? gameBox.Text : "");
             int uid;
             // Only the user id is checked. The game id is sent as typed, even when empty.
             if (!int.TryParse(userBox != null ? userBox.Text : "", out uid))
@@ -240,7 +240,7 @@ namespace GarsaZo.App
                     if (esito != null) esito.Text = "Guardian assegnato.";
                     // Inputs are cleared only on success, so a failed attempt can be corrected and
                     // resent.
-                    if (game != null) game.Text = "";
+                    if (gameBox != null) gameBox.Text = "";
                     if (userBox != null) userBox.Text = "";
                     CaricaAdminAsync(win);
                 }));

@@ -695,11 +695,11 @@ namespace GarsaZo.App
                 if (!string.IsNullOrEmpty(pr.Status) && !string.Equals(pr.Status, "pending", StringComparison.OrdinalIgnoreCase))
                     textCol.Children.Add(new TextBlock { Text = pr.Status.ToUpperInvariant(), Foreground = Brush("#E6C27A"), FontSize = 9, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 4) });
                 textCol.Children.Add(new TextBlock { Text = pr.Text ?? "", Foreground = Brush("#EFE9DD"), FontSize = 13, TextWrapping = TextWrapping.Wrap });
-                string meta2 = pr.Nickname ?? "";
-                if (!string.IsNullOrEmpty(pr.Note)) meta2 += (meta2.Length > 0 ? " · " : "") + pr.Note;
-                if (pr.HasScreenshot) meta2 += (meta2.Length > 0 ? " · " : "") + "con screenshot";
-                if (!string.IsNullOrEmpty(meta2))
-                    textCol.Children.Add(new TextBlock { Text = meta2, Foreground = Brush("#9C9382"), FontSize = 11, Margin = new Thickness(0, 4, 0, 0) });
+                string meta = pr.Nickname ?? "";
+                if (!string.IsNullOrEmpty(pr.Note)) meta += (meta.Length > 0 ? " · " : "") + pr.Note;
+                if (pr.HasScreenshot) meta += (meta.Length > 0 ? " · " : "") + "con screenshot";
+                if (!string.IsNullOrEmpty(meta))
+                    textCol.Children.Add(new TextBlock { Text = meta, Foreground = Brush("#9C9382"), FontSize = 11, Margin = new Thickness(0, 4, 0, 0) });
                 Grid.SetColumn(textCol, 0);
                 grid.Children.Add(textCol);
 
@@ -964,8 +964,8 @@ namespace GarsaZo.App
         /// </summary>
         private static void ChiediAccount(Window win)
         {
-            var vceAccount = win.FindName("VoceAccount") as System.Windows.Controls.RadioButton;
-            if (vceAccount != null) vceAccount.IsChecked = true;
+            var voceAccount = win.FindName("VoceAccount") as System.Windows.Controls.RadioButton;
+            if (voceAccount != null) voceAccount.IsChecked = true;
             var accEsito = win.FindName("AccountEsito") as TextBlock;
             if (accEsito != null) accEsito.Text = "Accedi o registrati per votare o proporre traduzioni.";
         }

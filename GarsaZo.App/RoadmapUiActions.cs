@@ -242,9 +242,9 @@ namespace GarsaZo.App
             outer.Children.Add(rail);
 
             var body = new StackPanel();
-            var titelRow = new Grid();
-            titelRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            titelRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var titleRow = new Grid();
+            titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var titleBlock = new TextBlock
             {
                 Text = string.IsNullOrWhiteSpace(item.Title) ? "Senza titolo" : item.Title,
@@ -255,13 +255,13 @@ namespace GarsaZo.App
                 TextWrapping = TextWrapping.Wrap,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            titelRow.Children.Add(titleBlock);
+            titleRow.Children.Add(titleBlock);
             // The chip text falls back from label to code to a dash, so a card always shows a
             // stage chip.
             var chip = StageChip(item.StageLabel ?? item.Stage ?? "—", accent);
             Grid.SetColumn(chip, 1);
-            titelRow.Children.Add(chip);
-            body.Children.Add(titelRow);
+            titleRow.Children.Add(chip);
+            body.Children.Add(titleRow);
 
             var metaLine = "";
             if (!string.IsNullOrEmpty(item.Platform)) metaLine = item.Platform;

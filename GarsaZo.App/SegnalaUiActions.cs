@@ -191,19 +191,19 @@ namespace GarsaZo.App
         private static void TogliImg(Window win)
         {
             _img = null;
-            var ants = win.FindName("SegnalaAnteprima") as Image;
+            var anteprima = win.FindName("SegnalaAnteprima") as Image;
             var vuoto = win.FindName("SegnalaVuoto") as FrameworkElement;
-            if (ants != null) ants.Source = null;
+            if (anteprima != null) anteprima.Source = null;
             if (vuoto != null) vuoto.Visibility = Visibility.Visible;
             SetEsito(win, "");
         }
 
         private static void ImpostaImg(Window win, byte[] bytes, string name)
         {
-            var ants = win.FindName("SegnalaAnteprima") as Image;
+            var anteprima = win.FindName("SegnalaAnteprima") as Image;
             var vuoto = win.FindName("SegnalaVuoto") as FrameworkElement;
 
-            if (ants != null)
+            if (anteprima != null)
             {
                 var bi = new BitmapImage();
                 using (var ms = new MemoryStream(bytes))
@@ -216,7 +216,7 @@ namespace GarsaZo.App
                     bi.EndInit();
                     bi.Freeze();
                 }
-                ants.Source = bi;
+                anteprima.Source = bi;
             }
             // Kept only once the bytes decode, so a file that is not an image is never attached.
             _img = bytes;
